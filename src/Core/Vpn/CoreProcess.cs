@@ -32,7 +32,7 @@ namespace TordaNia.Core.Vpn
             get { lock (_tail) { return string.Join("\n", _tail); } }
         }
 
-        public async Task StartAsync(string jsonConfig, string configDir = null, int settleMs = 400)
+        public async Task StartAsync(string jsonConfig, string configDir = null, int startupGraceMs = 400)
         {
             await StopAsync().ConfigureAwait(false);
             if (!File.Exists(_exePath))
@@ -76,7 +76,7 @@ namespace TordaNia.Core.Vpn
             p.BeginErrorReadLine();
             lock (_gate) _proc = p;
 
-            await Task.Delay(settleMs).ConfigureAwait(false);
+            await Task.Delay(startupGraceMs).ConfigureAwait(false);
             if (p.HasExited)
             {
                 var tail = LastOutput;

@@ -1,0 +1,111 @@
+using System.Drawing;
+using System.Windows.Forms;
+using TordaNia.Core;
+using TordaNia.Core.Vpn;
+
+namespace TordaNia.UI
+{
+    /// <summary>Настройки: переключатели подключения и переходы к аккаунту, приложениям и выходу.</summary>
+    internal sealed class SettingsSheet : SheetView
+    {
+        readonly HomeView _home;
+
+        public SettingsSheet(HomeView home) : base("Настройки", null, 28)
+        {
+            _home = home;
+            ConnectionManager cm = S.Cm;
+            var engine = cm.Engine as WindowsVpnEngine;
+            bool tun = engine != null && WindowsVpnEngine.TunAvailable();
+
+            Body.Inner = new Padding(16, 0, 16, 16);
+
+            // Переключатели действуют сразу, лист остаётся открытым.
+            var toggles = new CardGroup { Inner = new Padding(0, 4, 0, 4), DividerIndent = 68, DividerEndIndent = 16 };
+            var kill = Toggle(Glyph.Shield, "Kill switch", "Без рабочего сервера интернет блокируется", cm.KillSwitch);
+            kill.Toggled += delegate { cm.KillSwitch = kill.On; };
+            toggles.Add(kill);
+
+            var auto = Toggle(Glyph.Bolt, "Автоподключение", "Подключаться при запуске", cm.AutoConnect);
+            auto.Toggled += delegate { cm.AutoConnect = auto.On; };
+            toggles.Add(auto);
+
+            var allApps = Toggle(Glyph.Lan, "Все программы через VPN", ModeHint(tun, tun && engine.PreferredMode == "tun"),
+                tun && engine.PreferredMode == "tun");
+            // Without the TUN component the engine always uses the system proxy, so the switch
+            // would change nothing.
+            allApps.Enabled = tun;
+            allApps.Toggled += async delegate
+            {
+                engine.PreferredMode = allApps.On ? "tun" : "proxy";
+                allApps.Subtitle = ModeHint(true, allApps.On);
+                allApps.Invalidate();
+                await cm.ApplyModeLiveAsync().ConfigureAwait(true);
+            };
+            toggles.Add(allApps);
+
+            var startup = Toggle(Glyph.Power, "Запускать при входе в Windows", "Свёрнуто в трей", Autostart.IsEnabled);
+            startup.Toggled += delegate
+            {
+                try { Autostart.SetEnabled(startup.On, Application.ExecutablePath); }
+                catch
+                {
+                    startup.On = !startup.On;
+                    startup.Invalidate();
+                    Toast("Не удалось изменить автозапуск");
+                }
+            };
+            toggles.Add(startup);
+            Body.Add(toggles, 0);
+
+            // Переходы закрывают лист; HomeView передаёт результат в ApplyChoice.
+            var actions = new CardGroup { Inner = new Padding(0, 4, 0, 4), DividerIndent = 68, DividerEndIndent = 16 };
+            actions.Add(Action(Glyph.Person, "Аккаунт", "Подписка и устройства", "account"));
+            actions.Add(Action(Glyph.Apps, "Приложения", "Какие программы идут мимо VPN", "apps"));
+            actions.Add(Action(Glyph.Refresh, "Обновить серверы", "Загрузить список заново", "refresh"));
+            var logout = Action(Glyph.Logout, "Выйти", null, "logout");
+            logout.TitleColor = BrandColors.Red;
+            logout.IconColor = BrandColors.Red;
+            actions.Add(logout);
+            Body.Add(actions, 12);
+
+            Body.Add(new TextBlock("VPN Ducks " + AppConfig.AppVersion, F.M(12), BrandColors.Muted, 1.22f)
+            {
+                Align = StringAlignment.Center,
+            }, 12);
+        }
+
+        static string ModeHint(bool available, bool on)
+        {
+            if (!available) return "Нет компонента TUN — работает системный прокси";
+            return on ? "Режим TUN, нужны права администратора" : "Системный прокси: браузеры и часть программ";
+        }
+
+        static Tile Toggle(Glyph glyph, string title, string sub, bool on)
+        {
+            return new Tile { Lead = Lead.Square, Icon = glyph, Title = title, Subtitle = sub, Trail = Trail.Switch, On = on }.Fit();
+        }
+
+        Tile Action(Glyph glyph, string title, string sub, string choice)
+        {
+            var t = new Tile { Lead = Lead.Square, Icon = glyph, Title = title, Subtitle = sub, Trail = Trail.Chevron }.Fit();
+            t.Tap += delegate { Close(choice); };
+            return t;
+        }
+
+        /// <summary>Выполнить выбранный в листе переход (null — лист просто закрыли).</summary>
+        public async void ApplyChoice(string choice)
+        {
+            switch (choice)
+            {
+                case "account": _home.OpenAccount(); break;
+                case "apps": _home.OpenApps(); break;
+                case "refresh": await _home.ForceRefreshServersAsync().ConfigureAwait(true); break;
+                case "logout":
+                    bool ok = await _home.Host.Confirm(Glyph.Logout, "Выйти из аккаунта?",
+                        "VPN отключится. Войти снова можно через Telegram или email.", "Выйти", "Отмена").ConfigureAwait(true);
+                    if (ok) await _home.LogoutAsync().ConfigureAwait(true);
+                    break;
+            }
+        }
+    }
+}
