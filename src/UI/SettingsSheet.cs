@@ -16,12 +16,13 @@ namespace TordaNia.UI
             ConnectionManager cm = S.Cm;
             var engine = cm.Engine as WindowsVpnEngine;
             bool tun = engine != null && WindowsVpnEngine.TunAvailable();
+            bool tunOn = tun && engine.PreferredMode == "tun";
 
-            Body.Inner = new Padding(16, 0, 16, 16);
+            Body.Inner = new Padding(12, 0, 12, 16);
 
             // Переключатели действуют сразу, лист остаётся открытым.
-            var toggles = new CardGroup { Inner = new Padding(0, 4, 0, 4), DividerIndent = 68, DividerEndIndent = 16 };
-            var kill = Toggle(Glyph.Shield, "Kill switch", "Без рабочего сервера интернет блокируется", cm.KillSwitch);
+            var toggles = new CardGroup { Inner = new Padding(0, 4, 0, 4), DividerIndent = 54, DividerEndIndent = 16 };
+            var kill = Toggle(Glyph.Shield, "Kill switch", "Без VPN интернет блокируется", cm.KillSwitch);
             kill.Toggled += delegate { cm.KillSwitch = kill.On; };
             toggles.Add(kill);
 
@@ -29,8 +30,7 @@ namespace TordaNia.UI
             auto.Toggled += delegate { cm.AutoConnect = auto.On; };
             toggles.Add(auto);
 
-            var allApps = Toggle(Glyph.Lan, "Все программы через VPN", ModeHint(tun, tun && engine.PreferredMode == "tun"),
-                tun && engine.PreferredMode == "tun");
+            var allApps = Toggle(Glyph.Lan, "Все программы через VPN", ModeHint(tun, tunOn), tunOn);
             // Without the TUN component the engine always uses the system proxy, so the switch
             // would change nothing.
             allApps.Enabled = tun;
@@ -58,9 +58,9 @@ namespace TordaNia.UI
             Body.Add(toggles, 0);
 
             // Переходы закрывают лист; HomeView передаёт результат в ApplyChoice.
-            var actions = new CardGroup { Inner = new Padding(0, 4, 0, 4), DividerIndent = 68, DividerEndIndent = 16 };
+            var actions = new CardGroup { Inner = new Padding(0, 4, 0, 4), DividerIndent = 54, DividerEndIndent = 16 };
             actions.Add(Action(Glyph.Person, "Аккаунт", "Подписка и устройства", "account"));
-            actions.Add(Action(Glyph.Apps, "Приложения", "Какие программы идут мимо VPN", "apps"));
+            actions.Add(Action(Glyph.Apps, "Приложения", "Что идёт мимо VPN", "apps"));
             actions.Add(Action(Glyph.Refresh, "Обновить серверы", "Загрузить список заново", "refresh"));
             var logout = Action(Glyph.Logout, "Выйти", null, "logout");
             logout.TitleColor = BrandColors.Red;
@@ -76,18 +76,30 @@ namespace TordaNia.UI
 
         static string ModeHint(bool available, bool on)
         {
-            if (!available) return "Нет компонента TUN — работает системный прокси";
-            return on ? "Режим TUN, нужны права администратора" : "Системный прокси: браузеры и часть программ";
+            if (!available) return "Недоступно в этой сборке";
+            return on ? "Весь трафик через TUN" : "Сейчас системный прокси";
+        }
+
+        // A 32 px lead and a 14 px title keep «Запускать при входе в Windows» clear of the switch.
+        static Tile Row(Glyph glyph, string title, string sub, Trail trail)
+        {
+            return new Tile
+            {
+                Lead = Lead.Square, LeadSize = 32, LeadGap = 10, Icon = glyph, TitleFont = F.S(14),
+                Title = title, Subtitle = sub, Trail = trail,
+            };
         }
 
         static Tile Toggle(Glyph glyph, string title, string sub, bool on)
         {
-            return new Tile { Lead = Lead.Square, Icon = glyph, Title = title, Subtitle = sub, Trail = Trail.Switch, On = on }.Fit();
+            Tile t = Row(glyph, title, sub, Trail.Switch);
+            t.On = on;
+            return t.Fit();
         }
 
         Tile Action(Glyph glyph, string title, string sub, string choice)
         {
-            var t = new Tile { Lead = Lead.Square, Icon = glyph, Title = title, Subtitle = sub, Trail = Trail.Chevron }.Fit();
+            Tile t = Row(glyph, title, sub, Trail.Chevron).Fit();
             t.Tap += delegate { Close(choice); };
             return t;
         }

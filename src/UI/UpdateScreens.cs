@@ -27,17 +27,28 @@ namespace TordaNia.UI
             _info = info;
             _install = new BrandButton("Обновить", ButtonKind.Filled) { Icon = Glyph.Rocket };
             _install.Click += async (s, e) => await InstallAsync();
+            Controls.Add(_body);
+        }
 
+        public override void PaintSurface(Graphics g)
+        {
+            Paint3Stops(g, ClientRectangle, BrandColors.Sky, Color.White, Color.White);
+        }
+
+        public override void OnAppearing()
+        {
+            // Built once the body has its width: centred items keep the width they are laid out at.
             _body.Fill = BrandColors.Sky;
+            _body.BeginUpdate();
             _body.AddCentered(new DuckAvatar(104));
             _body.AddCentered(new Wordmark(26), 16);
             _body.Add(new TextBlock("Нужно обновить приложение", F.B(22), BrandColors.Text, 1.22f) { Align = StringAlignment.Center }, 24);
             _body.Add(new TextBlock("Эта версия больше не поддерживается. Установите обновление, чтобы снова подключаться.",
                 F.M(14), BrandColors.Muted, 1.35f) { Align = StringAlignment.Center }, 6);
-            _body.Add(new TextBlock("Версия " + AppConfig.AppVersion + " → " + info.LatestVersionName,
+            _body.Add(new TextBlock("Версия " + AppConfig.AppVersion + " → " + _info.LatestVersionName,
                 F.S(14), BrandColors.Text, 1.22f) { Align = StringAlignment.Center }, 10);
 
-            string changes = UiData.Clean(info.Changelog);
+            string changes = UiData.Clean(_info.Changelog);
             if (changes != null)
             {
                 var card = new CardGroup { Dividers = false, Inner = new Padding(16, 14, 16, 14) };
@@ -49,12 +60,7 @@ namespace TordaNia.UI
             _body.Add(_install, 24);
             _body.Add(_progress, 16);
             _body.Add(_status, 8);
-            Controls.Add(_body);
-        }
-
-        public override void PaintSurface(Graphics g)
-        {
-            Paint3Stops(g, ClientRectangle, BrandColors.Sky, Color.White, Color.White);
+            _body.EndUpdate();
         }
 
         private async Task InstallAsync()

@@ -17,8 +17,10 @@ namespace TordaNia.UI
         public View()
         {
             // A view is built by the screen that opens it, often before it is placed; the one
-            // window is its host from the start, so the constructor can already read S.
+            // window is its host from the start, so the constructor can already read S, and the
+            // view has the window's size, so content added there is laid out at the real width.
             Host = MainWindow.Current;
+            if (Host != null) Size = Host.ClientSize;
         }
 
         public MainWindow Host { get; internal set; }

@@ -158,8 +158,9 @@ namespace TordaNia.Core.Vpn
                         { { "ok", ns.Value.OkAt }, { "fail", ns.Value.FailAt }, { "streak", ns.Value.FailStreak }, { "delay", ns.Value.DelayMs } };
                 groups[kv.Key] = new Dictionary<string, object> { { "pinned", kv.Value.Pinned }, { "nodes", nodes } };
             }
+            // JavaScriptSerializer cannot read back an empty key, so the "" slot is stored as "*".
             var root = new Dictionary<string, object>
-                { { "last", _lastGroups }, { "any", _anyNetworkPins }, { "groups", groups } };
+                { { "last", _lastGroups.ToDictionary(kv => kv.Key.Length > 0 ? kv.Key : "*", kv => kv.Value) }, { "any", _anyNetworkPins }, { "groups", groups } };
             return new JavaScriptSerializer { MaxJsonLength = int.MaxValue }.Serialize(root);
         }
 
@@ -174,6 +175,8 @@ namespace TordaNia.Core.Vpn
                 // JSON without "groups" is treated as some other file, and memory starts empty.
                 if (root == null || !root.ContainsKey("groups")) return mem;   // чужой файл — чистый лист
                 CopyStrings(root, "last", mem._lastGroups);
+                string anyLast;
+                if (mem._lastGroups.TryGetValue("*", out anyLast)) { mem._lastGroups.Remove("*"); mem._lastGroups[""] = anyLast; }
                 CopyStrings(root, "any", mem._anyNetworkPins);
                 var groups = root["groups"] as Dictionary<string, object>;
                 if (groups == null) return mem;

@@ -1,0 +1,209 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using System.Threading.Tasks;
+using Microsoft.Win32;
+using TordaNia.Core;
+using TordaNia.Core.Update;
+using TordaNia.Core.Vpn;
+using TordaNia.UI;
+using Xunit;
+
+namespace TordaNia.Tests
+{
+    /// <summary>
+    /// Background jobs, the soft update and exit (jobs 13-15) through the services as Program joins
+    /// them, with the real WindowsVpnEngine, the xray stand-in and the local servers of stubs/start.sh.
+    /// </summary>
+    public class BackgroundJobsTests
+    {
+        /// <summary>Services of a fresh account with an active trial (referral ANNA7).</summary>
+        static async Task<AppServices> SignedInAsync(Sandbox box)
+        {
+            AppServices s = box.Services();
+            await s.Auth.RegisterAsync(Backend.NewEmail(), "Jobs-pass-2025", null, "ANNA7");
+            return s;
+        }
+
+        /// <summary>The services composed while TORDANIA_API_URL names another API address.</summary>
+        static AppServices ServicesWithApi(Sandbox box, string url)
+        {
+            string previous = Environment.GetEnvironmentVariable("TORDANIA_API_URL");
+            Environment.SetEnvironmentVariable("TORDANIA_API_URL", url);
+            try { return box.Services(); }
+            finally { Environment.SetEnvironmentVariable("TORDANIA_API_URL", previous); }
+        }
+
+        static async Task Within(Task task, int seconds = 60)
+        {
+            if (await Task.WhenAny(task, Task.Delay(seconds * 1000)) != task)
+                throw new TimeoutException("not done in " + seconds + " s");
+            await task;
+        }
+
+        static async Task Until(Func<bool> condition, int seconds = 20)
+        {
+            var deadline = DateTime.UtcNow.AddSeconds(seconds);
+            while (!condition())
+            {
+                if (DateTime.UtcNow > deadline) throw new TimeoutException("condition not met in " + seconds + " s");
+                await Task.Delay(100);
+            }
+        }
+
+        /// <summary>Cores started for this sandbox (their configs live in its work folder).</summary>
+        static string[] CoresOf(Sandbox box)
+        {
+            return Directory.GetDirectories("/proc").Select(d =>
+            {
+                try { return File.ReadAllText(Path.Combine(d, "cmdline")).Replace('\0', ' '); }
+                catch { return ""; }
+            }).Where(cmd => cmd.Contains(box.Root)).ToArray();
+        }
+
+        static object ProxySetting(string name)
+        {
+            using (RegistryKey key = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Internet Settings"))
+                return key?.GetValue(name);
+        }
+
+        [Fact]
+        public async Task SubscriptionFetch_ThroughNodeWhenDirectFails_CacheWhenBothFail()
+        {
+            // An API address this machine can't resolve; the VPN servers hand it on to the backend.
+            string nodeOnly = Environment.GetEnvironmentVariable("TORDANIA_NODE_ONLY_API_URL");
+            Assert.False(string.IsNullOrEmpty(nodeOnly), "TORDANIA_NODE_ONLY_API_URL is not set: . the stand-ins' env first");
+            using (var box = new Sandbox())
+            {
+                AppServices first = await SignedInAsync(box);
+                await Within(first.Cm.RefreshServersAsync());
+                first.Cm.Shutdown();
+                string body = first.Store.Get(ConnectionManager.KSubscriptionBody);
+                Assert.True(first.Cm.LastRefreshOk && first.Cm.Groups.Count > 0, "servers not loaded directly: " + first.Cm.Message);
+
+                // Direct request fails: the body comes through a node (the cache is emptied, so only a node can answer).
+                AppServices s = ServicesWithApi(box, nodeOnly);
+                try
+                {
+                    Assert.NotEmpty(s.Cm.Groups);   // the saved list gives the tunnel candidates
+                    s.Store.Set(ConnectionManager.KSubscriptionBody, "");
+                    await Within(s.Cm.RefreshServersAsync());
+                    Assert.True(s.Cm.LastRefreshOk, "not loaded through a node: " + s.Cm.Message);
+                    Assert.Equal(body, s.Store.Get(ConnectionManager.KSubscriptionBody));
+                    Assert.Equal(VpnMode.None, s.Cm.Mode);
+                    await Until(() => CoresOf(box).Length == 0);   // the fetch core is stopped
+                }
+                finally { s.Cm.Shutdown(); }
+
+                // API down directly and through every node: the cached body, and without it a failure.
+                AppServices down = ServicesWithApi(box, "http://127.0.0.1:21099");
+                try
+                {
+                    await Within(down.Cm.RefreshServersAsync());
+                    Assert.True(down.Cm.LastRefreshOk, "cached body not used: " + down.Cm.Message);
+                    down.Store.Set(ConnectionManager.KSubscriptionBody, "");
+                    await Within(down.Cm.RefreshServersAsync());
+                    Assert.False(down.Cm.LastRefreshOk, "loaded with the API down and no cache");
+                    Assert.NotEmpty(down.Cm.Groups);   // the list on screen stays
+                }
+                finally { down.Cm.Shutdown(); }
+                await Until(() => CoresOf(box).Length == 0);
+            }
+        }
+
+        [Fact]
+        public async Task ClientConfigPoll_NewEpochForcesSubscriptionRefresh()
+        {
+            using (var box = new Sandbox())
+            {
+                AppServices s = await SignedInAsync(box);
+                try
+                {
+                    await s.ConfigSync.SyncAsync();   // takes the server's epoch
+                    Assert.False(await s.ConfigSync.SyncAsync(), "the same epoch forced a refresh");
+                    Assert.False(s.ConfigSync.IsSubscriptionRefreshDue(), "refresh due right after a sync");
+                    Assert.Empty(s.Cm.Groups);
+
+                    int epoch = Convert.ToInt32((await s.Api.ClientConfigAsync())["force_refresh_epoch"]);
+                    await Backend.PostAsync("/stub/client_config", "{\"force_refresh_epoch\": " + (epoch + 1) + "}");
+                    Assert.True(await s.ConfigSync.SyncAsync(), "a new epoch did not force a refresh");
+                    // What the home screen's poll does then.
+                    await Within(s.Cm.RefreshServersAsync());
+                    Assert.True(s.Cm.LastRefreshOk && s.Cm.Groups.Count > 0, "servers not refreshed: " + s.Cm.Message);
+                    Assert.False(await s.ConfigSync.SyncAsync(), "the epoch forced a second refresh");
+                }
+                finally { s.Cm.Shutdown(); }
+            }
+        }
+
+        [Fact]
+        public void SoftUpdate_BannerDownloadsZipAndRunsApplyScriptThroughCmd()
+        {
+            string log = Environment.GetEnvironmentVariable("TORDANIA_CMD_LOG");
+            Assert.False(string.IsNullOrEmpty(log), "TORDANIA_CMD_LOG is not set: . the stand-ins' env first");
+            long before = File.Exists(log) ? new FileInfo(log).Length : 0;
+            string recorded = "";
+            using (var box = new Sandbox())
+            {
+                AppServices s = box.Services();
+                bool exited = false;
+                Ui.Run(async () =>
+                {
+                    AppUpdateInfo info = await s.Updates.CheckAsync();
+                    Assert.True(info.NeedsUpdate && !info.MustUpdate, "no soft update offered");
+                    // onExit stands for HomeView.ExitApp: the test process must not exit.
+                    using (var banner = new UpdateBanner(s.Updates, info, () => exited = true))
+                        await banner.RunAsync();
+                    await Ui.Until(() =>
+                    {
+                        recorded = File.Exists(log) ? File.ReadAllText(log).Substring((int)before) : "";
+                        return recorded.Contains("--- end");
+                    });
+                });
+                Assert.True(exited, "onExit not called after the update was applied");
+            }
+
+            // cmd.exe /c "…tordania-apply-update.cmd": waits for us, copies the unpacked zip over our folder.
+            Assert.Contains("cmd.exe /c " + Path.Combine(Path.GetTempPath(), "tordania-apply-update.cmd"), recorded);
+            Assert.Contains("PID eq " + System.Diagnostics.Process.GetCurrentProcess().Id, recorded);
+            Match copy = Regex.Match(recorded, "xcopy /Y /E /Q /I \"(.+?)\\\\\\*\" \"(.+?)\\\\\"");
+            Assert.True(copy.Success, "no xcopy in the apply script:\n" + recorded);
+            string payload = copy.Groups[1].Value;
+            try
+            {
+                Assert.Contains("version 1.0.1", File.ReadAllText(Path.Combine(payload, "TordaNia.exe")));
+                Assert.Equal(AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\'), copy.Groups[2].Value);
+            }
+            finally { try { Directory.Delete(payload, true); } catch { } }
+        }
+
+        [Fact]
+        public async Task Exit_AfterConnectedSession_ClearsSystemProxyAndKillsCores()
+        {
+            using (var box = new Sandbox())
+            {
+                AppServices s = await SignedInAsync(box);
+                string ours;
+                try
+                {
+                    await Within(s.Cm.ConnectAsync());
+                    Assert.True(s.Cm.State == TunnelState.Connected, "not connected: " + s.Cm.Message);
+                    Assert.Equal(VpnMode.Proxy, s.Cm.Mode);
+                    ours = (string)ProxySetting("ProxyServer");
+                    Assert.NotEmpty(CoresOf(box));
+                }
+                finally
+                {
+                    // What Program does once the window is gone (HomeView's exit ends there too).
+                    s.Cm.Shutdown();
+                    InstallCleanup.OnAppExit();
+                }
+                // The registry is shared by everyone on this machine: another run may have set its own proxy since.
+                Assert.False(1.Equals(ProxySetting("ProxyEnable")) && ours == (string)ProxySetting("ProxyServer"),
+                    "the system proxy still points at our closed core");
+                await Until(() => CoresOf(box).Length == 0, 10);
+            }
+        }
+    }
+}
