@@ -14,6 +14,7 @@ APP="${1:-$REPO/src/bin/Debug/net48}"
 RUN="${TORDANIA_RUN_DIR:-/tmp/tordania-stubs}"
 API_PORT="${TORDANIA_API_PORT:-18080}"
 HTTPS_PORT="${TORDANIA_HTTPS_PORT:-443}"
+API_RELAY_PORT=$((API_PORT + 1))   # nginx hands this on to the backend (the API behind a node, below)
 SEED="${TORDANIA_SEED:-$STUBS/api/seed.json}"
 DEAD_PORT=21099   # the seed's dead server: nothing may listen there
 mkdir -p "$RUN"/{ca,nginx/tmp,v2ray,api}
@@ -77,6 +78,9 @@ http {
     ssl_certificate $CA/site.crt; ssl_certificate_key $CA/site.key;
     location / { return 204; }
   }
+  # The API as the VPN servers reach http://api.tordania.test (a name this machine can't resolve):
+  # proxy_pass sends the Host the backend listens for.
+  server { listen 127.0.0.1:$API_RELAY_PORT; location / { proxy_pass http://127.0.0.1:$API_PORT; } }
 }
 EOF
   rm -f "$N/nginx.pid"; nginx -e "$N/error.log" -c "$N/nginx.conf"
@@ -85,7 +89,8 @@ fi
 
 # 4. The "VPN servers": v2ray with the seed's socks/vmess inbound. Traffic for loopback addresses
 #    (the backend, for the subscription fetched through a node) goes out as is; everything else is
-#    redirected to the nginx above.
+#    redirected to the nginx above, except api.tordania.test (the API reachable only through a node),
+#    which goes to nginx's API relay.
 V="$RUN/v2ray"
 [ -f "$SEED" ] || { echo "start.sh: seed $SEED not found" >&2; exit 1; }
 jq -c '.servers[]' "$SEED" | while read -r s; do
@@ -93,13 +98,15 @@ jq -c '.servers[]' "$SEED" | while read -r s; do
   [ "$port" = "$DEAD_PORT" ] && continue
   running "$V/$port.pid" "$V/$port.json" && continue
   free_or_die "$port" "v2ray $proto"
-  jq -n --argjson s "$s" --arg nginx "127.0.0.1:$HTTPS_PORT" '{
+  jq -n --argjson s "$s" --arg nginx "127.0.0.1:$HTTPS_PORT" --arg api "127.0.0.1:$API_RELAY_PORT" '{
     log: {loglevel: "warning"},
     inbounds: [{listen: "127.0.0.1", port: $s.port, protocol: $s.protocol,
       settings: (if $s.protocol == "vmess" then {clients: [{id: $s.id, alterId: 0}]} else {auth: "noauth", udp: true} end)}],
     outbounds: [{tag: "to-nginx", protocol: "freedom", settings: {redirect: $nginx}},
-                {tag: "direct", protocol: "freedom", settings: {}}],
-    routing: {rules: [{type: "field", ip: ["127.0.0.0/8"], outboundTag: "direct"}]}}' > "$V/$port.json"
+                {tag: "direct", protocol: "freedom", settings: {}},
+                {tag: "to-api", protocol: "freedom", settings: {redirect: $api}}],
+    routing: {rules: [{type: "field", ip: ["127.0.0.0/8"], outboundTag: "direct"},
+                      {type: "field", domain: ["full:api.tordania.test"], outboundTag: "to-api"}]}}' > "$V/$port.json"
   setsid v2ray -config "$V/$port.json" > "$V/$port.log" 2>&1 < /dev/null &
   echo $! > "$V/$port.pid"
   wait_up "v2ray $proto" "$port" "$V/$port.pid" "$V/$port.log"
@@ -125,6 +132,7 @@ cat > "$RUN/env" <<EOF
 export TORDANIA_RUN_DIR="$RUN"
 export TORDANIA_API_URL=http://127.0.0.1:$API_PORT
 export TORDANIA_CMD_LOG="$RUN/cmd.log"
+export TORDANIA_NODE_ONLY_API_URL=http://api.tordania.test:$API_RELAY_PORT
 case ":\$PATH:" in *":$STUBS/bin:"*) ;; *) export PATH="$STUBS/bin:\$PATH" ;; esac
 EOF
 echo "stand-ins up (run dir $RUN). Before running the app: . $RUN/env"; cat "$RUN/env"

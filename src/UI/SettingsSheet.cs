@@ -15,8 +15,7 @@ namespace TordaNia.UI
             _home = home;
             ConnectionManager cm = S.Cm;
             var engine = cm.Engine as WindowsVpnEngine;
-            bool tun = engine != null && WindowsVpnEngine.TunAvailable();
-            bool tunOn = tun && engine.PreferredMode == "tun";
+            bool tunOn = engine != null && engine.PreferredMode == "tun";
 
             Body.Inner = new Padding(12, 0, 12, 16);
 
@@ -30,14 +29,11 @@ namespace TordaNia.UI
             auto.Toggled += delegate { cm.AutoConnect = auto.On; };
             toggles.Add(auto);
 
-            var allApps = Toggle(Glyph.Lan, "Все программы через VPN", ModeHint(tun, tunOn), tunOn);
-            // Without the TUN component the engine always uses the system proxy, so the switch
-            // would change nothing.
-            allApps.Enabled = tun;
+            var allApps = Toggle(Glyph.Lan, "Все программы через VPN", ModeHint(tunOn), tunOn);
             allApps.Toggled += async delegate
             {
                 engine.PreferredMode = allApps.On ? "tun" : "proxy";
-                allApps.Subtitle = ModeHint(true, allApps.On);
+                allApps.Subtitle = ModeHint(allApps.On);
                 allApps.Invalidate();
                 await cm.ApplyModeLiveAsync().ConfigureAwait(true);
             };
@@ -67,16 +63,10 @@ namespace TordaNia.UI
             logout.IconColor = BrandColors.Red;
             actions.Add(logout);
             Body.Add(actions, 12);
-
-            Body.Add(new TextBlock("VPN Ducks " + AppConfig.AppVersion, F.M(12), BrandColors.Muted, 1.22f)
-            {
-                Align = StringAlignment.Center,
-            }, 12);
         }
 
-        static string ModeHint(bool available, bool on)
+        static string ModeHint(bool on)
         {
-            if (!available) return "Недоступно в этой сборке";
             return on ? "Весь трафик через TUN" : "Сейчас системный прокси";
         }
 
@@ -112,11 +102,7 @@ namespace TordaNia.UI
                 case "account": _home.OpenAccount(); break;
                 case "apps": _home.OpenApps(); break;
                 case "refresh": await _home.ForceRefreshServersAsync().ConfigureAwait(true); break;
-                case "logout":
-                    bool ok = await _home.Host.Confirm(Glyph.Logout, "Выйти из аккаунта?",
-                        "VPN отключится. Войти снова можно через Telegram или email.", "Выйти", "Отмена").ConfigureAwait(true);
-                    if (ok) await _home.LogoutAsync().ConfigureAwait(true);
-                    break;
+                case "logout": await _home.LogoutAsync().ConfigureAwait(true); break;
             }
         }
     }

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Microsoft.Win32;
@@ -157,7 +158,8 @@ namespace TordaNia.Tests
                         await banner.RunAsync();
                     await Ui.Until(() =>
                     {
-                        recorded = File.Exists(log) ? File.ReadAllText(log).Substring((int)before) : "";
+                        byte[] all = File.Exists(log) ? File.ReadAllBytes(log) : new byte[0];
+                        recorded = all.Length > before ? Encoding.UTF8.GetString(all, (int)before, all.Length - (int)before) : "";
                         return recorded.Contains("--- end");
                     });
                 });
