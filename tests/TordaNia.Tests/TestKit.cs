@@ -81,30 +81,45 @@ namespace TordaNia.Tests
         }
     }
 
-    /// <summary>Runs a body on a UI thread with a message loop, as the program's window runs.</summary>
+    /// <summary>
+    /// Runs a body on the UI thread, a message loop as the program's window has. One thread serves
+    /// every test: under Mono a message loop started on a second thread gets no messages.
+    /// </summary>
     internal static class Ui
     {
+        private static SynchronizationContext _context;
+
+        private static SynchronizationContext Context
+        {
+            get
+            {
+                if (_context != null) return _context;
+                var ready = new ManualResetEventSlim();
+                var thread = new Thread(() =>
+                {
+                    _context = new WindowsFormsSynchronizationContext();
+                    SynchronizationContext.SetSynchronizationContext(_context);
+                    ready.Set();
+                    Application.Run();
+                }) { IsBackground = true };
+                thread.SetApartmentState(ApartmentState.STA);
+                thread.Start();
+                ready.Wait();
+                return _context;
+            }
+        }
+
         public static void Run(Func<Task> body, int timeoutMs = 60000)
         {
             Exception error = null;
-            var thread = new Thread(() =>
+            var done = new ManualResetEventSlim();
+            Context.Post(async _ =>
             {
-                SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-                var timer = new System.Windows.Forms.Timer { Interval = 10 };
-                timer.Tick += async delegate
-                {
-                    timer.Stop();
-                    try { await body(); }
-                    catch (Exception ex) { error = ex; }
-                    finally { Application.ExitThread(); }
-                };
-                timer.Start();
-                Application.Run();
-                timer.Dispose();
-            });
-            thread.SetApartmentState(ApartmentState.STA);
-            thread.Start();
-            if (!thread.Join(timeoutMs)) throw new TimeoutException("UI body did not finish in " + timeoutMs + " ms");
+                try { await body(); }
+                catch (Exception ex) { error = ex; }
+                finally { done.Set(); }
+            }, null);
+            if (!done.Wait(timeoutMs)) throw new TimeoutException("UI body did not finish in " + timeoutMs + " ms");
             if (error != null) throw new Exception("UI body failed", error);
         }
 
