@@ -8,6 +8,7 @@
 //   POST /stub/qr/confirm {state} + phone's bearer     the signed-in phone scanning a QR code
 //   GET  /stub/telemetry                               what POST /telemetry kept
 //   POST /stub/client_config {...}                     sets client config fields (e.g. a new epoch)
+//   POST /stub/app_update {...}                        sets update info fields (e.g. a new version)
 using System.Globalization;
 using System.IO.Compression;
 using System.Net;
@@ -86,7 +87,7 @@ sealed class Backend
     static readonly TimeSpan LoginLifetime = TimeSpan.FromMinutes(10);
 
     readonly object _lock = new();
-    readonly JsonObject _seed, _clientConfig;
+    readonly JsonObject _seed, _clientConfig, _appUpdate;
     readonly List<User> _users = new();
     readonly List<CabinetKey> _keys = new();
     readonly List<JsonObject> _notifications = new();
@@ -94,13 +95,13 @@ sealed class Backend
     readonly JsonArray _telemetry = new();
     readonly Dictionary<string, int> _sessions = new();
     readonly Dictionary<string, LoginWait> _telegram = new(), _qr = new();
-    readonly byte[] _zip, _setup;
     int _nextDevice = 1, _nextOrder = 1001;
 
     public Backend(JsonObject seed)
     {
         _seed = seed;
         _clientConfig = seed["client_config"]?.DeepClone().AsObject() ?? new JsonObject();
+        _appUpdate = seed["app_update"]?.DeepClone().AsObject() ?? new JsonObject();
         foreach (var s in Items(seed["users"]))
         {
             var u = NewUser();
@@ -138,15 +139,6 @@ sealed class Backend
         }
         _notifications.Sort((a, b) => string.CompareOrdinal(Str(b["created_at"]), Str(a["created_at"])));
 
-        // The update files: the zip holds the app files the update applies (TordaNia.exe), the
-        // .exe is the installer; both are placeholders built here.
-        string version = Str(seed["app_update"]?["latest_version_name"]);
-        _setup = Encoding.UTF8.GetBytes("TordaNia-Setup-x64.exe placeholder, version " + version + "\n");
-        using var ms = new MemoryStream();
-        using (var zip = new ZipArchive(ms, ZipArchiveMode.Create, true))
-            using (var w = new StreamWriter(zip.CreateEntry("TordaNia.exe").Open()))
-                w.Write("TordaNia.exe placeholder, version " + version + "\n");
-        _zip = ms.ToArray();
     }
 
     public async Task HandleAsync(HttpListenerContext ctx)
@@ -202,8 +194,9 @@ sealed class Backend
             case "POST /telemetry":
                 _telemetry.Add(new JsonObject { ["received_at"] = Iso(DateTime.UtcNow), ["user_id"] = user?.Id, ["body"] = b });
                 return Json(new JsonObject());
-            case "GET /downloads/vpn-ducks/TordaNia-Setup-x64.zip": return new Reply(200, _zip, "application/zip");
-            case "GET /downloads/vpn-ducks/TordaNia-Setup-x64.exe": return new Reply(200, _setup, "application/octet-stream");
+            case "GET /downloads/vpn-ducks/TordaNia-Setup-x64.zip": return new Reply(200, UpdateZip(), "application/zip");
+            case "GET /downloads/vpn-ducks/TordaNia-Setup-x64.exe":
+                return new Reply(200, Encoding.UTF8.GetBytes("TordaNia-Setup-x64.exe placeholder, version " + UpdateVersion() + "\n"), "application/octet-stream");
             // Stand-in only: the bot pressing Start for a Telegram sign-in state.
             case "POST /stub/telegram/confirm": return TelegramConfirm(state, b["telegram_id"]);
             // Stand-in only: what POST /telemetry kept.
@@ -212,6 +205,10 @@ sealed class Backend
             case "POST /stub/client_config":
                 foreach (var kv in b) _clientConfig[kv.Key] = kv.Value?.DeepClone();
                 return Json(_clientConfig.DeepClone());
+            // Stand-in only: sets update info fields, e.g. a newer version to offer.
+            case "POST /stub/app_update":
+                foreach (var kv in b) _appUpdate[kv.Key] = kv.Value?.DeepClone();
+                return Json(_appUpdate.DeepClone());
         }
         if (req.HttpMethod == "GET" && seg.Length == 2 && seg[0] == "pay") return PayPage(seg[1]);
 
@@ -538,9 +535,22 @@ sealed class Backend
 
     Reply AppUpdate(string baseUrl)
     {
-        var o = _seed["app_update"]?.DeepClone().AsObject() ?? new JsonObject();
+        var o = _appUpdate.DeepClone().AsObject();
         if (StrOrNull(o["installer_url"]) == null) o["installer_url"] = baseUrl + "/downloads/vpn-ducks/TordaNia-Setup-x64.exe";
         return Json(o);
+    }
+
+    string UpdateVersion() => Str(_appUpdate["latest_version_name"]);
+
+    // The update files: the zip holds the app files the update applies (TordaNia.exe), the .exe is
+    // the installer; both are placeholders of the version on offer.
+    byte[] UpdateZip()
+    {
+        using var ms = new MemoryStream();
+        using (var zip = new ZipArchive(ms, ZipArchiveMode.Create, true))
+            using (var w = new StreamWriter(zip.CreateEntry("TordaNia.exe").Open()))
+                w.Write("TordaNia.exe placeholder, version " + UpdateVersion() + "\n");
+        return ms.ToArray();
     }
 
     // ---- helpers ----

@@ -13,20 +13,12 @@ namespace TordaNia.Tests
     /// <summary>Jobs 10-12: account devices, billing checkout, notifications.</summary>
     public class AccountJobsTests
     {
-        /// <summary>A fresh account signed in through the sign-in service.</summary>
-        private static AppServices SignedIn(Sandbox box)
-        {
-            var s = box.Services();
-            s.Auth.RegisterAsync(Backend.NewEmail(), "Acct-pass-2025", null, null).Wait();
-            return s;
-        }
-
         [Fact]
         public void Account_BlockUnblockAndResetDevicesFromTheList()
         {
             using (var box = new Sandbox())
             {
-                var s = SignedIn(box);
+                var s = box.SignedInAsync(activePlan: false).Result;
                 // This computer, then a phone of the same account, take their slots on the subscription fetch.
                 s.Api.FetchSubscriptionBodyAsync(null).Wait();
                 using (var http = new HttpClient(new HttpClientHandler { UseProxy = false }))
@@ -46,15 +38,15 @@ namespace TordaNia.Tests
                         // The phone's row is the last one; the one of this computer has no action.
                         Action phone = () => { Control row = Screen.Named(w, "DeviceRow"); Screen.Release(row, row.Width - 26, 32); };
                         Func<bool> blockedShown = () => Screen.Find<SectionHeader>(w).Any(h => h.Text == "Заблокированные");
-                        await Ui.Until(() => Screen.All(w).Count(c => c.GetType().Name == "DeviceRow") == 2);
+                        await Wait.Until(() => Screen.All(w).Count(c => c.GetType().Name == "DeviceRow") == 2);
                         await Screen.Confirm(w, phone, "Заблокировать");
-                        await Ui.Until(() => count("blocked_items") == 1 && blockedShown());
+                        await Wait.Until(() => count("blocked_items") == 1 && blockedShown());
 
                         await Screen.Confirm(w, phone, "Разблокировать");
-                        await Ui.Until(() => count("blocked_items") == 0 && count("items") == 2 && !blockedShown());
+                        await Wait.Until(() => count("blocked_items") == 0 && count("items") == 2 && !blockedShown());
 
                         await Screen.Confirm(w, () => Screen.Click(Screen.Button(w, "Сбросить все")), "Сбросить");
-                        await Ui.Until(() => Screen.Toast(w) == "Сброшено: 1");
+                        await Wait.Until(() => Screen.Toast(w) == "Сброшено: 1");
                         Assert.Equal(1, count("items"));
                     }
                 });
@@ -66,16 +58,16 @@ namespace TordaNia.Tests
         {
             using (var box = new Sandbox())
             {
-                var s = SignedIn(box);
+                var s = box.SignedInAsync(activePlan: false).Result;
                 string link = null;
                 Ui.Run(async () =>
                 {
                     using (MainWindow w = Screen.Open(s, () => new BillingPage()))
                     {
-                        await Ui.Until(() => Screen.Find<Tile>(w).Length == 3);
+                        await Wait.Until(() => Screen.Find<Tile>(w).Length == 3);
                         Tile month = Screen.Find<Tile>(w)[0];
                         await Screen.Confirm(w, () => Screen.Release(month, month.Width / 2, month.Height / 2), "Картой");
-                        await Ui.Until(() => Screen.Toast(w) == "Не удалось открыть браузер — ссылка скопирована");
+                        await Wait.Until(() => Screen.Toast(w) == "Не удалось открыть браузер — ссылка скопирована");
                         link = Clipboard.GetText();
                     }
                 });
@@ -94,7 +86,7 @@ namespace TordaNia.Tests
         {
             using (var box = new Sandbox())
             {
-                var s = SignedIn(box);
+                var s = box.SignedInAsync(activePlan: false).Result;
                 Func<int> unread = () => Convert.ToInt32(s.Api.NotificationsUnreadAsync().Result["unread"]);
                 Assert.Equal(3, unread());
                 Ui.Run(async () =>
@@ -102,22 +94,22 @@ namespace TordaNia.Tests
                     using (MainWindow w = Screen.Open(s, () => new NotificationsPage()))
                     {
                         Func<Control[]> tiles = () => Screen.All(w).Where(c => c.GetType().Name == "NotifTile").ToArray();
-                        await Ui.Until(() => tiles().Length == 3);
+                        await Wait.Until(() => tiles().Length == 3);
                         BrandButton readAll = Screen.Button(w, "Прочитать все");
                         Assert.True(readAll.Visible);
 
                         Screen.Click(tiles()[0]);   // "billing"
-                        await Ui.Until(() => Screen.Top(w) is BillingPage && unread() == 2);
+                        await Wait.Until(() => Screen.Top(w) is BillingPage && unread() == 2);
                         w.Back();
                         Assert.IsType<NotificationsPage>(Screen.Top(w));
 
                         Screen.Click(tiles()[2]);   // a web link: shown in a sheet that offers to open it
-                        await Ui.Until(() => Screen.Find<MessageSheet>(w).Length == 1 && unread() == 1);
+                        await Wait.Until(() => Screen.Find<MessageSheet>(w).Length == 1 && unread() == 1);
                         Assert.NotNull(Screen.Button(Screen.Find<MessageSheet>(w)[0], "Открыть"));
                         w.Back();
 
                         Screen.Click(readAll);
-                        await Ui.Until(() => unread() == 0 && !readAll.Visible);
+                        await Wait.Until(() => unread() == 0 && !readAll.Visible);
                     }
                 });
             }

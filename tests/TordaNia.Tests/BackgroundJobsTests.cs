@@ -19,14 +19,6 @@ namespace TordaNia.Tests
     /// </summary>
     public class BackgroundJobsTests
     {
-        /// <summary>Services of a fresh account with an active trial (referral ANNA7).</summary>
-        static async Task<AppServices> SignedInAsync(Sandbox box)
-        {
-            AppServices s = box.Services();
-            await s.Auth.RegisterAsync(Backend.NewEmail(), "Jobs-pass-2025", null, "ANNA7");
-            return s;
-        }
-
         /// <summary>The services composed while TORDANIA_API_URL names another API address.</summary>
         static AppServices ServicesWithApi(Sandbox box, string url)
         {
@@ -34,39 +26,6 @@ namespace TordaNia.Tests
             Environment.SetEnvironmentVariable("TORDANIA_API_URL", url);
             try { return box.Services(); }
             finally { Environment.SetEnvironmentVariable("TORDANIA_API_URL", previous); }
-        }
-
-        static async Task Within(Task task, int seconds = 60)
-        {
-            if (await Task.WhenAny(task, Task.Delay(seconds * 1000)) != task)
-                throw new TimeoutException("not done in " + seconds + " s");
-            await task;
-        }
-
-        static async Task Until(Func<bool> condition, int seconds = 20)
-        {
-            var deadline = DateTime.UtcNow.AddSeconds(seconds);
-            while (!condition())
-            {
-                if (DateTime.UtcNow > deadline) throw new TimeoutException("condition not met in " + seconds + " s");
-                await Task.Delay(100);
-            }
-        }
-
-        /// <summary>Cores started for this sandbox (their configs live in its work folder).</summary>
-        static string[] CoresOf(Sandbox box)
-        {
-            return Directory.GetDirectories("/proc").Select(d =>
-            {
-                try { return File.ReadAllText(Path.Combine(d, "cmdline")).Replace('\0', ' '); }
-                catch { return ""; }
-            }).Where(cmd => cmd.Contains(box.Root)).ToArray();
-        }
-
-        static object ProxySetting(string name)
-        {
-            using (RegistryKey key = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Internet Settings"))
-                return key?.GetValue(name);
         }
 
         [Fact]
@@ -77,8 +36,8 @@ namespace TordaNia.Tests
             Assert.False(string.IsNullOrEmpty(nodeOnly), "TORDANIA_NODE_ONLY_API_URL is not set: . the stand-ins' env first");
             using (var box = new Sandbox())
             {
-                AppServices first = await SignedInAsync(box);
-                await Within(first.Cm.RefreshServersAsync());
+                AppServices first = await box.SignedInAsync();
+                await Wait.Within(first.Cm.RefreshServersAsync());
                 first.Cm.Shutdown();
                 string body = first.Store.Get(ConnectionManager.KSubscriptionBody);
                 Assert.True(first.Cm.LastRefreshOk && first.Cm.Groups.Count > 0, "servers not loaded directly: " + first.Cm.Message);
@@ -89,11 +48,11 @@ namespace TordaNia.Tests
                 {
                     Assert.NotEmpty(s.Cm.Groups);   // the saved list gives the tunnel candidates
                     s.Store.Set(ConnectionManager.KSubscriptionBody, "");
-                    await Within(s.Cm.RefreshServersAsync());
+                    await Wait.Within(s.Cm.RefreshServersAsync());
                     Assert.True(s.Cm.LastRefreshOk, "not loaded through a node: " + s.Cm.Message);
                     Assert.Equal(body, s.Store.Get(ConnectionManager.KSubscriptionBody));
                     Assert.Equal(VpnMode.None, s.Cm.Mode);
-                    await Until(() => CoresOf(box).Length == 0);   // the fetch core is stopped
+                    await Wait.Until(() => Machine.CoresOf(box).Length == 0);   // the fetch core is stopped
                 }
                 finally { s.Cm.Shutdown(); }
 
@@ -101,15 +60,15 @@ namespace TordaNia.Tests
                 AppServices down = ServicesWithApi(box, "http://127.0.0.1:21099");
                 try
                 {
-                    await Within(down.Cm.RefreshServersAsync());
+                    await Wait.Within(down.Cm.RefreshServersAsync());
                     Assert.True(down.Cm.LastRefreshOk, "cached body not used: " + down.Cm.Message);
                     down.Store.Set(ConnectionManager.KSubscriptionBody, "");
-                    await Within(down.Cm.RefreshServersAsync());
+                    await Wait.Within(down.Cm.RefreshServersAsync());
                     Assert.False(down.Cm.LastRefreshOk, "loaded with the API down and no cache");
                     Assert.NotEmpty(down.Cm.Groups);   // the list on screen stays
                 }
                 finally { down.Cm.Shutdown(); }
-                await Until(() => CoresOf(box).Length == 0);
+                await Wait.Until(() => Machine.CoresOf(box).Length == 0);
             }
         }
 
@@ -118,7 +77,7 @@ namespace TordaNia.Tests
         {
             using (var box = new Sandbox())
             {
-                AppServices s = await SignedInAsync(box);
+                AppServices s = await box.SignedInAsync();
                 try
                 {
                     await s.ConfigSync.SyncAsync();   // takes the server's epoch
@@ -130,7 +89,7 @@ namespace TordaNia.Tests
                     await Backend.PostAsync("/stub/client_config", "{\"force_refresh_epoch\": " + (epoch + 1) + "}");
                     Assert.True(await s.ConfigSync.SyncAsync(), "a new epoch did not force a refresh");
                     // What the home screen's poll does then.
-                    await Within(s.Cm.RefreshServersAsync());
+                    await Wait.Within(s.Cm.RefreshServersAsync());
                     Assert.True(s.Cm.LastRefreshOk && s.Cm.Groups.Count > 0, "servers not refreshed: " + s.Cm.Message);
                     Assert.False(await s.ConfigSync.SyncAsync(), "the epoch forced a second refresh");
                 }
@@ -151,12 +110,18 @@ namespace TordaNia.Tests
                 bool exited = false;
                 Ui.Run(async () =>
                 {
-                    AppUpdateInfo info = await s.Updates.CheckAsync();
-                    Assert.True(info.NeedsUpdate && !info.MustUpdate, "no soft update offered");
-                    // onExit stands for HomeView.ExitApp: the test process must not exit.
-                    using (var banner = new UpdateBanner(s.Updates, info, () => exited = true))
-                        await banner.RunAsync();
-                    await Ui.Until(() =>
+                    // The backend offers 1.0.1 for this test only (the seed offers the running version).
+                    await Backend.PostAsync("/stub/app_update", "{\"latest_version_code\": 101, \"latest_version_name\": \"1.0.1\"}");
+                    try
+                    {
+                        AppUpdateInfo info = await s.Updates.CheckAsync();
+                        Assert.True(info.NeedsUpdate && !info.MustUpdate, "no soft update offered");
+                        // onExit stands for HomeView.ExitApp: the test process must not exit.
+                        using (var banner = new UpdateBanner(s.Updates, info, () => exited = true))
+                            await banner.RunAsync();
+                    }
+                    finally { await Backend.PostAsync("/stub/app_update", "{\"latest_version_code\": 100, \"latest_version_name\": \"1.0.0\"}"); }
+                    await Wait.Until(() =>
                     {
                         byte[] all = File.Exists(log) ? File.ReadAllBytes(log) : new byte[0];
                         recorded = all.Length > before ? Encoding.UTF8.GetString(all, (int)before, all.Length - (int)before) : "";
@@ -185,15 +150,15 @@ namespace TordaNia.Tests
         {
             using (var box = new Sandbox())
             {
-                AppServices s = await SignedInAsync(box);
+                AppServices s = await box.SignedInAsync();
                 string ours;
                 try
                 {
-                    await Within(s.Cm.ConnectAsync());
+                    await Wait.Within(s.Cm.ConnectAsync());
                     Assert.True(s.Cm.State == TunnelState.Connected, "not connected: " + s.Cm.Message);
                     Assert.Equal(VpnMode.Proxy, s.Cm.Mode);
-                    ours = (string)ProxySetting("ProxyServer");
-                    Assert.NotEmpty(CoresOf(box));
+                    ours = (string)Machine.ProxySetting("ProxyServer");
+                    Assert.NotEmpty(Machine.CoresOf(box));
                 }
                 finally
                 {
@@ -202,9 +167,9 @@ namespace TordaNia.Tests
                     InstallCleanup.OnAppExit();
                 }
                 // The registry is shared by everyone on this machine: another run may have set its own proxy since.
-                Assert.False(1.Equals(ProxySetting("ProxyEnable")) && ours == (string)ProxySetting("ProxyServer"),
+                Assert.False(1.Equals(Machine.ProxySetting("ProxyEnable")) && ours == (string)Machine.ProxySetting("ProxyServer"),
                     "the system proxy still points at our closed core");
-                await Until(() => CoresOf(box).Length == 0, 10);
+                await Wait.Until(() => Machine.CoresOf(box).Length == 0, 10000);
             }
         }
     }

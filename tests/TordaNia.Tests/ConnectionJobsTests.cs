@@ -19,42 +19,10 @@ namespace TordaNia.Tests
     {
         const string DeadPort = ":21099|";   // the seed's node where nothing listens
 
-        /// <summary>Services of a fresh account: a referral brings an active trial, none leaves it unpaid.</summary>
-        static async Task<AppServices> SignedInAsync(Sandbox box, bool activePlan = true)
-        {
-            AppServices s = box.Services();
-            Assert.False(WindowsVpnEngine.TunAvailable(), "sing-box/wintun beside the tests: these are proxy-mode tests");
-            await s.Auth.RegisterAsync(Backend.NewEmail(), "Conn-pass-2025", null, activePlan ? "ANNA7" : null);
-            return s;
-        }
-
-        static async Task Within(Task task, int seconds = 60)
-        {
-            if (await Task.WhenAny(task, Task.Delay(seconds * 1000)) != task)
-                throw new TimeoutException("not done in " + seconds + " s");
-            await task;
-        }
-
-        static async Task Until(Func<bool> condition, int seconds = 60)
-        {
-            var deadline = DateTime.UtcNow.AddSeconds(seconds);
-            while (!condition())
-            {
-                if (DateTime.UtcNow > deadline) throw new TimeoutException("condition not met in " + seconds + " s");
-                await Task.Delay(100);
-            }
-        }
-
-        static object ProxySetting(string name)
-        {
-            using (RegistryKey key = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Internet Settings"))
-                return key?.GetValue(name);
-        }
-
         /// <summary>A check URL fetched the way a WinINet program would: through the system proxy.</summary>
         static async Task<int> ThroughSystemProxyAsync()
         {
-            var handler = new HttpClientHandler { Proxy = new WebProxy("http://" + ProxySetting("ProxyServer"), false), UseProxy = true };
+            var handler = new HttpClientHandler { Proxy = new WebProxy("http://" + Machine.ProxySetting("ProxyServer"), false), UseProxy = true };
             using (var client = new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(15) })
             {
                 try { using (HttpResponseMessage r = await client.GetAsync(ConnectionManager.CheckUrls[0])) return (int)r.StatusCode; }
@@ -62,20 +30,10 @@ namespace TordaNia.Tests
             }
         }
 
-        /// <summary>Cores started for this sandbox (their configs live in its work folder).</summary>
-        static string[] CoresOf(Sandbox box)
-        {
-            return Directory.GetDirectories("/proc").Select(d =>
-            {
-                try { return File.ReadAllText(Path.Combine(d, "cmdline")).Replace('\0', ' '); }
-                catch { return ""; }
-            }).Where(cmd => cmd.Contains(box.Root)).ToArray();
-        }
-
         static async Task NoCoresLeftAsync(Sandbox box)
         {
-            try { await Until(() => CoresOf(box).Length == 0, 10); }
-            catch (TimeoutException) { Assert.Empty(CoresOf(box)); }
+            try { await Wait.Until(() => Machine.CoresOf(box).Length == 0, 10000); }
+            catch (TimeoutException) { Assert.Empty(Machine.CoresOf(box)); }
         }
 
         [Fact]
@@ -83,11 +41,11 @@ namespace TordaNia.Tests
         {
             using (var box = new Sandbox())
             {
-                AppServices s = await SignedInAsync(box);
+                AppServices s = await box.SignedInAsync();
                 ConnectionManager cm = s.Cm;
                 try
                 {
-                    await Within(cm.ConnectAsync());
+                    await Wait.Within(cm.ConnectAsync());
                     Assert.True(cm.State == TunnelState.Connected, "not connected: " + cm.Message);
                     Assert.Null(cm.Message);
                     Assert.Equal(VpnMode.Proxy, cm.Mode);
@@ -102,14 +60,14 @@ namespace TordaNia.Tests
                     Assert.True(stats != null && stats.FailStreak >= 1, "dead node not marked failed");
 
                     // System proxy mode: the registry points programs at the tunnel, and it carries traffic.
-                    Assert.Equal(1, ProxySetting("ProxyEnable"));
-                    Assert.StartsWith("127.0.0.1:", (string)ProxySetting("ProxyServer"));
+                    Assert.Equal(1, Machine.ProxySetting("ProxyEnable"));
+                    Assert.StartsWith("127.0.0.1:", (string)Machine.ProxySetting("ProxyServer"));
                     Assert.Equal(204, await ThroughSystemProxyAsync());
 
-                    await Within(cm.DisconnectAsync(), 20);
+                    await Wait.Within(cm.DisconnectAsync(), 20000);
                     Assert.Equal(TunnelState.Disconnected, cm.State);
                     Assert.Null(cm.Current);
-                    Assert.Equal(0, ProxySetting("ProxyEnable"));
+                    Assert.Equal(0, Machine.ProxySetting("ProxyEnable"));
                     await NoCoresLeftAsync(box);
                 }
                 finally { cm.Shutdown(); }
@@ -122,15 +80,15 @@ namespace TordaNia.Tests
         {
             using (var box = new Sandbox())
             {
-                AppServices s = await SignedInAsync(box);
+                AppServices s = await box.SignedInAsync();
                 ConnectionManager cm = s.Cm;
                 try
                 {
-                    await Within(cm.ConnectAsync());
+                    await Wait.Within(cm.ConnectAsync());
                     Assert.True(cm.State == TunnelState.Connected, "not connected: " + cm.Message);
 
                     // Every seeded group has a live server, so each gets a ping (the sheet's labels).
-                    await Within(cm.PingGroupsAsync(6));
+                    await Wait.Within(cm.PingGroupsAsync(6));
                     Assert.NotEmpty(cm.Groups);
                     foreach (var g in cm.Groups)
                         Assert.True(cm.GetCachedGroupPing(g.Key) > 0, "no ping for " + g.Title);
@@ -138,7 +96,7 @@ namespace TordaNia.Tests
                     // Russia is never picked by auto: choosing it must move the tunnel there.
                     var russia = cm.Groups.Single(g => g.Title.Contains("Россия"));
                     Assert.NotEqual(russia.Key, cm.Current.GroupKey);
-                    await Within(cm.SelectGroupAsync(russia.Key));
+                    await Wait.Within(cm.SelectGroupAsync(russia.Key));
                     Assert.Equal(TunnelState.Connected, cm.State);
                     Assert.Equal(russia.Key, cm.SelectedGroupKey);
                     Assert.Equal(russia.Key, s.Store.Get(ConnectionManager.KSelectedGroup, null));
@@ -146,13 +104,13 @@ namespace TordaNia.Tests
                     Assert.Equal(204, await ThroughSystemProxyAsync());
 
                     // Back to "Авто": it leaves the fixed group.
-                    await Within(cm.SelectGroupAsync(ConnectionManager.AutoGroupKey));
+                    await Wait.Within(cm.SelectGroupAsync(ConnectionManager.AutoGroupKey));
                     Assert.Equal(TunnelState.Connected, cm.State);
                     Assert.True(cm.IsAuto);
                     Assert.NotEqual(russia.Key, cm.Current.GroupKey);
                 }
                 finally { cm.Shutdown(); }
-                Assert.Equal(0, ProxySetting("ProxyEnable"));
+                Assert.Equal(0, Machine.ProxySetting("ProxyEnable"));
                 await NoCoresLeftAsync(box);
             }
         }
@@ -163,7 +121,7 @@ namespace TordaNia.Tests
             using (var box = new Sandbox())
             {
                 // The subscription has run out; the saved list has only a server that is down.
-                AppServices s = await SignedInAsync(box, activePlan: false);
+                AppServices s = await box.SignedInAsync(activePlan: false);
                 s.Store.Set(ConnectionManager.KSubscriptionBody,
                     "[{\"remarks\":\"🇳🇱 Нидерланды 2\",\"outbounds\":[{\"tag\":\"proxy\",\"protocol\":\"socks\"," +
                     "\"settings\":{\"servers\":[{\"address\":\"127.0.0.1\",\"port\":21099}]}}]}]");
@@ -174,7 +132,7 @@ namespace TordaNia.Tests
                     // The settings switch: turning it on while disconnected starts a connect.
                     cm.KillSwitch = true;
                     Assert.True(s.Store.GetBool(ConnectionManager.KKillSwitch, false));
-                    await Until(() => cm.IsGuard && cm.Message != null);
+                    await Wait.Until(() => cm.IsGuard && cm.Message != null, 60000);
                     Assert.Equal(TunnelState.Connected, cm.State);
                     Assert.Contains("не удалось найти рабочий сервер", cm.Message);
                     Assert.Null(cm.LastDelayMs);
@@ -182,14 +140,14 @@ namespace TordaNia.Tests
                     Assert.Equal(VpnMode.Proxy, cm.Mode);
 
                     // Programs are sent to the system proxy, and nothing gets through it.
-                    Assert.Equal(1, ProxySetting("ProxyEnable"));
+                    Assert.Equal(1, Machine.ProxySetting("ProxyEnable"));
                     Assert.Equal(-1, await ThroughSystemProxyAsync());
                     Assert.Equal(-1, await cm.Engine.CheckAsync(ConnectionManager.CheckUrls[0], 5000));
 
                     // Turning it off while only the guard holds the network lets traffic go again.
                     cm.KillSwitch = false;
-                    await Until(() => cm.State == TunnelState.Disconnected, 20);
-                    Assert.Equal(0, ProxySetting("ProxyEnable"));
+                    await Wait.Until(() => cm.State == TunnelState.Disconnected, 20000);
+                    Assert.Equal(0, Machine.ProxySetting("ProxyEnable"));
                 }
                 finally { cm.Shutdown(); }
                 await NoCoresLeftAsync(box);
@@ -201,7 +159,7 @@ namespace TordaNia.Tests
         {
             using (var box = new Sandbox())
             {
-                AppServices s = await SignedInAsync(box);
+                AppServices s = await box.SignedInAsync();
                 ConnectionManager cm = s.Cm;
                 try
                 {
@@ -209,7 +167,7 @@ namespace TordaNia.Tests
                     cm.SetAppFilterMode("include");
                     cm.SetIncludedApps(new[] { "Telegram.exe", "firefox" });
                     cm.SetExcludedApps(Enumerable.Empty<string>());
-                    await Within(cm.ApplyAppFilterLiveAsync(), 20);
+                    await Wait.Within(cm.ApplyAppFilterLiveAsync(), 20000);
                     Assert.Equal(new[] { "firefox.exe", "Telegram.exe" }, s.Engine.Filter.IncludedProcessNames.OrderBy(n => n));
                     Assert.Empty(s.Engine.Filter.ExcludedProcessNames);
 
@@ -220,7 +178,7 @@ namespace TordaNia.Tests
 
                     // Without the TUN a filter can't be honoured: connecting fails instead of
                     // leaving the picked apps on a system proxy.
-                    await Within(cm.ConnectAsync());
+                    await Wait.Within(cm.ConnectAsync());
                     Assert.Equal(TunnelState.Disconnected, cm.State);
                     Assert.Contains("полный туннель", cm.Message);
                     Assert.Equal(VpnMode.None, cm.Mode);
@@ -230,7 +188,7 @@ namespace TordaNia.Tests
                     cm.SetAppFilterMode("exclude");
                     cm.SetExcludedApps(new[] { "bank.exe" });
                     cm.SetIncludedApps(Enumerable.Empty<string>());
-                    await Within(cm.ApplyAppFilterLiveAsync(), 20);
+                    await Wait.Within(cm.ApplyAppFilterLiveAsync(), 20000);
                     Assert.Equal(new[] { "bank.exe" }, s.Engine.Filter.ExcludedProcessNames);
                     Assert.Empty(s.Engine.Filter.IncludedProcessNames);
                     Assert.Equal("exclude", box.Services().Cm.AppFilterMode);

@@ -40,14 +40,14 @@ namespace TordaNia.Tests
                         fields[0].Text = " " + email + " ";
                         fields[1].Text = "wrong-pass";
                         Screen.Click(login);
-                        await Ui.Until(() => Screen.Toast(w) == "Неверный email или пароль");
+                        await Wait.Until(() => Screen.Toast(w) == "Неверный email или пароль");
                         Assert.IsType<LoginView>(Screen.Top(w));
                         Assert.False(s.Auth.HasSession);
                         Assert.True(login.Enabled && !login.Busy, "the form stays locked after a failed sign-in");
 
                         fields[1].Text = "Good-pass-1";
                         Screen.Click(login);
-                        await Ui.Until(home);
+                        await Wait.Until(home);
                     }
                 });
                 Assert.True(s.Auth.HasSession);
@@ -87,7 +87,7 @@ namespace TordaNia.Tests
                         Assert.True(f[4].Visible);
                         f[4].Text = "KEY-FREE-8M3T-5RWA";
                         Screen.Click(submit);
-                        await Ui.Until(home);
+                        await Wait.Until(home);
                         Assert.StartsWith("Ключ привязан", Screen.Toast(w));
                     }
                 });
@@ -152,7 +152,7 @@ namespace TordaNia.Tests
                     {
                         Assert.IsType<HomeView>(Screen.Top(w));
                         w.Show();
-                        await Ui.Until(() => Screen.Top(w) is LoginView);
+                        await Wait.Until(() => Screen.Top(w) is LoginView);
                         Assert.False(w.CloseToTray);
                     }
                 });
@@ -173,9 +173,8 @@ namespace TordaNia.Tests
         }
 
         /// <summary>
-        /// A home screen that appears is put aside at once, before its startup reaches the update
-        /// check (the stand-in offers a newer version, which would be installed and the app quit).
-        /// Returns whether it appeared.
+        /// A home screen that appears is put aside at once, before its startup goes on to servers,
+        /// polls and the update check, which the sign-in jobs don't need. Returns whether it appeared.
         /// </summary>
         public static Func<bool> StopAtHome(MainWindow w)
         {
@@ -213,7 +212,7 @@ namespace TordaNia.Tests
         /// </summary>
         public static async Task Confirm(MainWindow w, Action press, string button)
         {
-            await Ui.Until(() => { if (Find<SheetView>(w).Length == 0) press(); return Find<SheetView>(w).Length > 0; });
+            await Wait.Until(() => { if (Find<SheetView>(w).Length == 0) press(); return Find<SheetView>(w).Length > 0; });
             Click(Button(Find<SheetView>(w)[0], button));
         }
 

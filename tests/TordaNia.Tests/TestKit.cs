@@ -1,10 +1,12 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net.Http;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
+using Microsoft.Win32;
 using Xunit;
 
 // The tests share one backend stand-in, one set of local servers and per-process settings
@@ -38,6 +40,14 @@ namespace TordaNia.Tests
 
         /// <summary>The services as Program creates them, with their settings in this sandbox.</summary>
         public AppServices Services() => AppServices.Create(WorkDir);
+
+        /// <summary>The services signed in to a fresh account: a friend's referral brings an active trial, none leaves it unpaid.</summary>
+        public async Task<AppServices> SignedInAsync(bool activePlan = true)
+        {
+            AppServices s = Services();
+            await s.Auth.RegisterAsync(Backend.NewEmail(), "Test-pass-2025", null, activePlan ? "ANNA7" : null);
+            return s;
+        }
 
         public void Dispose()
         {
@@ -122,8 +132,11 @@ namespace TordaNia.Tests
             if (!done.Wait(timeoutMs)) throw new TimeoutException("UI body did not finish in " + timeoutMs + " ms");
             if (error != null) throw new Exception("UI body failed", error);
         }
+    }
 
-        /// <summary>Lets the message loop run until the condition holds (or the time is up).</summary>
+    internal static class Wait
+    {
+        /// <summary>Polls until the condition holds (or the time is up); on the UI thread the loop runs meanwhile.</summary>
         public static async Task Until(Func<bool> condition, int timeoutMs = 20000)
         {
             var deadline = DateTime.UtcNow.AddMilliseconds(timeoutMs);
@@ -132,6 +145,33 @@ namespace TordaNia.Tests
                 if (DateTime.UtcNow > deadline) throw new TimeoutException("condition not met in " + timeoutMs + " ms");
                 await Task.Delay(50);
             }
+        }
+
+        public static async Task Within(Task task, int timeoutMs = 60000)
+        {
+            if (await Task.WhenAny(task, Task.Delay(timeoutMs)) != task)
+                throw new TimeoutException("not done in " + timeoutMs + " ms");
+            await task;
+        }
+    }
+
+    /// <summary>What the program leaves on this machine: its system proxy settings and its cores.</summary>
+    internal static class Machine
+    {
+        public static object ProxySetting(string name)
+        {
+            using (RegistryKey key = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Internet Settings"))
+                return key?.GetValue(name);
+        }
+
+        /// <summary>Cores started for this sandbox (their configs live in its work folder).</summary>
+        public static string[] CoresOf(Sandbox box)
+        {
+            return Directory.GetDirectories("/proc").Select(d =>
+            {
+                try { return File.ReadAllText(Path.Combine(d, "cmdline")).Replace('\0', ' '); }
+                catch { return ""; }
+            }).Where(cmd => cmd.Contains(box.Root)).ToArray();
         }
     }
 }

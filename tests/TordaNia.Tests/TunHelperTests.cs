@@ -26,7 +26,7 @@ namespace TordaNia.Tests
             using (var run = new HelperRun(Path.Combine(box.WorkDir, "tun"), Process.GetCurrentProcess().Id))
             {
                 var client = new TunHelperClient();
-                await Ui.Until(() => client.IsAlive, 30000);
+                await Wait.Until(() => client.IsAlive, 30000);
 
                 await client.StartTunAsync(new TunRequest { SocksPort = 23456, Included = { "Telegram.exe" }, LocalDns = "127.0.0.1" });
                 string config = File.ReadAllText(Assert.Single(run.Configs()));
@@ -38,7 +38,7 @@ namespace TordaNia.Tests
                 await client.StopTunAsync();
                 Assert.Empty(run.Configs());
                 Assert.Equal("stopped", run.State());
-                await Ui.Until(() => !Alive(singBox));
+                await Wait.Until(() => !Alive(singBox));
 
                 // Without sing-box the answer is an error, and the client throws its text.
                 File.Delete(Path.Combine(HelperRun.Bin, "sing-box.exe"));
@@ -60,14 +60,14 @@ namespace TordaNia.Tests
             using (var run = new HelperRun(Path.Combine(box.WorkDir, "tun"), parent.Id))
             {
                 var client = new TunHelperClient();
-                await Ui.Until(() => client.IsAlive, 30000);
+                await Wait.Until(() => client.IsAlive, 30000);
                 await client.StartTunAsync(new TunRequest { SocksPort = 23456 });
                 int singBox = Assert.Single(Children(run.Helper.Id));
 
                 parent.Kill();
                 parent.WaitForExit();
                 Assert.True(run.Helper.WaitForExit(20000), "the helper outlived its parent");
-                await Ui.Until(() => !Alive(singBox), 10000); // sing-box goes with the helper
+                await Wait.Until(() => !Alive(singBox), 10000); // sing-box goes with the helper
                 Assert.False(client.IsAlive);
             }
         }
@@ -81,7 +81,7 @@ namespace TordaNia.Tests
                 AppServices s = box.Services();
                 try
                 {
-                    await Ui.Until(() => new TunHelperClient().IsAlive, 30000);
+                    await Wait.Until(() => new TunHelperClient().IsAlive, 30000);
                     s.Engine.PreferredMode = "tun";
                     s.Cm.SetAppFilterMode("include");
                     s.Cm.SetIncludedApps(new[] { "Telegram.exe" });
@@ -89,7 +89,7 @@ namespace TordaNia.Tests
                     await s.Auth.RegisterAsync(Backend.NewEmail(), "Test-pass-2025", null, "ANNA7");
 
                     await s.Cm.ConnectAsync();
-                    await Ui.Until(() => s.Cm.State == TunnelState.Connected || s.Cm.State == TunnelState.Disconnected, 60000);
+                    await Wait.Until(() => s.Cm.State == TunnelState.Connected || s.Cm.State == TunnelState.Disconnected, 60000);
                     Assert.True(s.Cm.State == TunnelState.Connected, "not connected: " + s.Cm.Message);
                     Assert.Equal(VpnMode.Tun, s.Cm.Mode);
 

@@ -28,9 +28,6 @@ namespace TordaNia.Tests
             public override void OnClosed() { Calls.Add("closed"); }
         }
 
-        private static TordaNia.UI.View Top(MainWindow window) =>
-            window.Controls.OfType<TordaNia.UI.View>().First();
-
         [Fact]
         public void MainWindow_PagesAndSheetsComeAndGoWithLifecycleAndResult()
         {
@@ -42,13 +39,13 @@ namespace TordaNia.Tests
                     using (MainWindow window = Program.OpenMainWindow(services, false))
                     {
                         window.Show();
-                        Assert.IsType<LoginView>(Top(window));
+                        Assert.IsType<LoginView>(Screen.Top(window));
 
                         var first = new ProbePage("Первая");
                         var second = new ProbePage("Вторая");
                         window.Push(first);
                         window.Push(second);
-                        Assert.Same(second, Top(window));
+                        Assert.Same(second, Screen.Top(window));
                         Assert.False(first.Visible);
 
                         var sheet = new ProbeSheet();
@@ -65,12 +62,12 @@ namespace TordaNia.Tests
                         second.Close();
                         Assert.Equal(new[] { "appearing", "closed" }, second.Calls);
                         Assert.Equal(new[] { "appearing", "resumed" }, first.Calls);
-                        Assert.Same(first, Top(window));
-                        await Ui.Until(() => second.IsDisposed);
+                        Assert.Same(first, Screen.Top(window));
+                        await Wait.Until(() => second.IsDisposed);
 
                         window.SetRoot(new LoginView());
                         Assert.Equal("closed", first.Calls.Last());
-                        Assert.IsType<LoginView>(Top(window));
+                        Assert.IsType<LoginView>(Screen.Top(window));
                     }
                 });
             }
@@ -87,7 +84,7 @@ namespace TordaNia.Tests
                     using (MainWindow window = Program.OpenMainWindow(clean, true))
                     {
                         window.Show();
-                        Assert.IsType<LoginView>(Top(window));
+                        Assert.IsType<LoginView>(Screen.Top(window));
                         // Without a session there is no tray to hide in.
                         Assert.True(window.Visible);
                     }
@@ -98,7 +95,7 @@ namespace TordaNia.Tests
                     using (MainWindow window = Program.OpenMainWindow(stored, true))
                     {
                         window.Show();
-                        Assert.IsType<HomeView>(Top(window));
+                        Assert.IsType<HomeView>(Screen.Top(window));
                         Assert.False(window.Visible);
                         window.ShowFromTray();
                         Assert.True(window.Visible);
