@@ -1,7 +1,11 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Forms;
+using Microsoft.Win32;
+using TordaNia.Core.Vpn;
+using TordaNia.Core;
 using TordaNia.UI;
 using Xunit;
 
@@ -102,6 +106,44 @@ namespace TordaNia.Tests
                     }
                     stored.Cm.Shutdown();
                     clean.Cm.Shutdown();
+                });
+            }
+        }
+
+        [Fact]
+        public void Settings_TogglesAreSavedAndSignOutReturnsToSignIn()
+        {
+            using (var box = new Sandbox())
+            {
+                AppServices s = box.SignedInAsync().Result;
+                Ui.Run(async () =>
+                {
+                    using (MainWindow window = Program.OpenMainWindow(s, false))
+                    {
+                        window.Show();
+                        var home = (HomeView)Screen.Top(window);
+                        Func<SettingsSheet> sheet = () => Screen.Find<SettingsSheet>(window).FirstOrDefault();
+                        Func<string, Tile> row = title => Screen.Find<Tile>(sheet()).Single(t => t.Title == title);
+                        Action<Control> tap = c => Screen.Release(c, 5, 5);
+                        RoundIconButton tune = Screen.Find<RoundIconButton>(home).Single(b => b.Width == 48);
+
+                        tap(tune);
+                        await Wait.Until(() => sheet() != null);
+                        tap(row("Автоподключение"));
+                        tap(row("Запускать при входе в Windows"));
+                        tap(row("Все программы через VPN"));
+                        Assert.True(s.Cm.AutoConnect);
+                        Assert.Equal("proxy", s.Engine.PreferredMode);
+                        using (RegistryKey run = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run"))
+                            Assert.EndsWith("\" --minimized", (string)run.GetValue("VPN Ducks"));
+                        tap(row("Запускать при входе в Windows"));
+                        Assert.False(Autostart.IsEnabled);
+
+                        tap(row("Выйти"));
+                        await Wait.Until(() => Screen.Top(window) is LoginView);
+                        Assert.False(s.Auth.HasSession);
+                    }
+                    s.Cm.Shutdown();
                 });
             }
         }
