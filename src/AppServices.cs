@@ -1,7 +1,5 @@
-using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using System.Net.NetworkInformation;
 using System.Threading.Tasks;
 using TordaNia.Core;
@@ -10,6 +8,7 @@ using TordaNia.Core.Auth;
 using TordaNia.Core.Storage;
 using TordaNia.Core.Update;
 using TordaNia.Core.Vpn;
+using TordaNia.UI;
 
 namespace TordaNia
 {
@@ -47,7 +46,7 @@ namespace TordaNia
                 async cm =>
                 {
                     Dictionary<string, object> r = await api.RankingAsync(cm.NetworkId).ConfigureAwait(false);
-                    cm.SetRanking(Strings(r, "recommended_hosts"), Strings(r, "youtube_no_ads_hosts"),
+                    cm.SetRanking(UiData.Strings(r, "recommended_hosts"), UiData.Strings(r, "youtube_no_ads_hosts"),
                         r.TryGetValue("prefer_lte", out object lte) && lte is bool b && b,
                         r.TryGetValue("network_hint", out object hint) ? hint as string : null);
                 },
@@ -55,12 +54,6 @@ namespace TordaNia
             // Телеметрия — «выстрелил и забыл»: ошибки отправки не мешают подключению.
             s.Cm.OnTelemetry = evt => { api.TelemetryAsync(evt).ContinueWith(t => { var _ = t.Exception; }); };
             return s;
-        }
-
-        private static IEnumerable<string> Strings(Dictionary<string, object> r, string key)
-        {
-            return r.TryGetValue(key, out object v) && v is System.Collections.IEnumerable list && !(v is string)
-                ? list.Cast<object>().Select(Convert.ToString) : Enumerable.Empty<string>();
         }
     }
 }
