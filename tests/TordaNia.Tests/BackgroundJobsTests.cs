@@ -1,6 +1,10 @@
 using System;
+using System.Globalization;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
@@ -121,12 +125,7 @@ namespace TordaNia.Tests
                             await banner.RunAsync();
                     }
                     finally { await Backend.PostAsync("/stub/app_update", "{\"latest_version_code\": 100, \"latest_version_name\": \"1.0.0\"}"); }
-                    await Wait.Until(() =>
-                    {
-                        byte[] all = File.Exists(log) ? File.ReadAllBytes(log) : new byte[0];
-                        recorded = all.Length > before ? Encoding.UTF8.GetString(all, (int)before, all.Length - (int)before) : "";
-                        return recorded.Contains("--- end");
-                    });
+                    await Wait.Until(() => (recorded = CmdRecord(before, Encoding.UTF8)).Contains("--- end"));
                 });
                 Assert.True(exited, "onExit not called after the update was applied");
             }
@@ -143,6 +142,61 @@ namespace TordaNia.Tests
                 Assert.Equal(AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\'), copy.Groups[2].Value);
             }
             finally { try { Directory.Delete(payload, true); } catch { } }
+        }
+
+        [Fact]
+        public void SoftUpdate_ApplyScriptNamesACyrillicFolderInTheCodePageCmdReads()
+        {
+            // A Russian Windows: cmd reads the script in code page 866, and the update's files sit in
+            // a Cyrillic folder of the zip, served here by the test itself.
+            var zip = new MemoryStream();
+            using (var archive = new ZipArchive(zip, ZipArchiveMode.Create, true))
+            using (var w = new StreamWriter(archive.CreateEntry("Обновление/TordaNia.exe").Open()))
+                w.Write("version 1.0.1");
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            string url = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
+            probe.Stop();
+            var http = new HttpListener { Prefixes = { url } };
+            http.Start();
+            Task.Run(() => { var c = http.GetContext(); c.Response.OutputStream.Write(zip.ToArray(), 0, (int)zip.Length); c.Response.Close(); });
+            string log = Environment.GetEnvironmentVariable("TORDANIA_CMD_LOG");
+            long before = File.Exists(log) ? new FileInfo(log).Length : 0;
+            string recorded = "";
+            using (var box = new Sandbox())
+            {
+                AppServices s = box.Services();
+                Ui.Run(async () =>
+                {
+                    CultureInfo culture = CultureInfo.CurrentCulture;
+                    CultureInfo.CurrentCulture = new CultureInfo("ru-RU");
+                    try
+                    {
+                        var info = new AppUpdateInfo { LatestVersionCode = 101, InstallerUrl = url + "TordaNia-Setup-x64.zip" };
+                        using (var banner = new UpdateBanner(s.Updates, info, () => { }))
+                            await banner.RunAsync();
+                    }
+                    finally { CultureInfo.CurrentCulture = culture; http.Close(); }
+                    await Wait.Until(() => (recorded = CmdRecord(before, Encoding.GetEncoding(866))).Contains("--- end"));
+                });
+            }
+            Match copy = Regex.Match(recorded, "xcopy /Y /E /Q /I \"(.+?)\\\\\\*\"");
+            Assert.True(copy.Success, "no xcopy in the apply script:\n" + recorded);
+            string payload = copy.Groups[1].Value;
+            try
+            {
+                Assert.Equal("Обновление", Path.GetFileName(payload));
+                Assert.True(File.Exists(Path.Combine(payload, "TordaNia.exe")), "the script names no folder of the update: " + payload);
+            }
+            finally { try { Directory.Delete(Path.GetDirectoryName(payload), true); } catch { } }
+        }
+
+        /// <summary>What the cmd.exe stand-in recorded past the given length of its log, read in the given code page.</summary>
+        static string CmdRecord(long before, Encoding encoding)
+        {
+            string log = Environment.GetEnvironmentVariable("TORDANIA_CMD_LOG");
+            byte[] all = File.Exists(log) ? File.ReadAllBytes(log) : new byte[0];
+            return all.Length > before ? encoding.GetString(all, (int)before, all.Length - (int)before) : "";
         }
 
         [Fact]

@@ -82,6 +82,13 @@ namespace TordaNia.Tests
             Assert.Equal("eth0", sockopt("n2-o0")["interface"]);
             Assert.False(sockopt("n0-o2").ContainsKey("interface"));
             Assert.Equal("blackhole", outs["probe-block"]["protocol"]);
+
+            // A blank dialerProxy names no outbound: it gets no prefix, and the outbound is bound.
+            var blank = Parse(XrayConfigBuilder.BuildProbe(new List<Dictionary<string, object>> {
+                Parse("{\"outbounds\":[" + Vless("proxy", ",\"streamSettings\":{\"sockopt\":{\"dialerProxy\":\" \"}}") + "]}") }, new[] { 21911 }, "eth0"));
+            var blankSockopt = D(D(D(A(blank["outbounds"])[0])["streamSettings"])["sockopt"]);
+            Assert.Equal(" ", blankSockopt["dialerProxy"]);
+            Assert.Equal("eth0", blankSockopt["interface"]);
         }
 
         [Fact]

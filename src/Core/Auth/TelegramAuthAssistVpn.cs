@@ -206,8 +206,8 @@ namespace TordaNia.Core.Auth
                 _engine.SetAppFilter(AppFilterOptions.Empty);
                 return false;
             }
-            _cts = new CancellationTokenSource();
-            var token = _cts.Token;
+            var cts = _cts = new CancellationTokenSource();
+            var token = cts.Token;
             var sec = maxSec;
             // This is the auto-off timer. When the token is cancelled, the delay throws and the
             // task returns without stopping the engine.
@@ -215,6 +215,8 @@ namespace TordaNia.Core.Auth
             {
                 try { await Task.Delay(TimeSpan.FromSeconds(sec), token).ConfigureAwait(false); }
                 catch { return; } // отмена — штатный выход
+                // Only a timer whose session still owns _cts stops: a newer session has replaced it.
+                if (Interlocked.CompareExchange(ref _cts, null, cts) != cts) return;
                 // Errors from stopping are swallowed, because no caller is waiting on this
                 // background task.
                 try { await StopAsync().ConfigureAwait(false); } catch { }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.IO.Compression;
 using System.Net.Http;
@@ -173,7 +174,8 @@ namespace TordaNia.Core.Update
             sb.Append("ping -n 3 127.0.0.1 >nul\r\n");
             sb.Append("xcopy /Y /E /Q /I \"").Append(source).Append("\\*\" \"").Append(target).Append("\\\" >nul\r\n");
             sb.Append("start \"\" \"").Append(exe).Append("\"\r\n");
-            File.WriteAllText(scriptPath, sb.ToString(), Encoding.Default);
+            // cmd reads a script in the OEM code page, so non-ASCII paths are written in it too.
+            File.WriteAllText(scriptPath, sb.ToString(), Encoding.GetEncoding(CultureInfo.CurrentCulture.TextInfo.OEMCodePage));
 
             Process.Start(new ProcessStartInfo
             {

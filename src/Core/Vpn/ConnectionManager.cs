@@ -733,13 +733,15 @@ namespace TordaNia.Core.Vpn
                             fresh[gkey] = fresh.TryGetValue(gkey, out int prev) ? Math.Min(prev, ms) : ms;
                             _groupPingMs[gkey] = fresh[gkey];
                         }
-                        results.Add(new GroupPingResult
+                        // One result per group: a group's later nodes update its entry.
+                        GroupPingResult result = results.Find(r => r.Key == gkey);
+                        if (result == null) results.Add(result = new GroupPingResult
                         {
                             Key = gkey,
                             Title = batch[k].Group.Title,
-                            DelayMs = fresh.ContainsKey(gkey) ? fresh[gkey] : (int?)null,
                             Remembered = _memory.PinnedFor(_network, gkey) != null,
                         });
+                        result.DelayMs = fresh.ContainsKey(gkey) ? fresh[gkey] : (int?)null;
                     }
                     Raise();
                 }

@@ -137,7 +137,7 @@ namespace TordaNia.Core.Vpn
             {
                 object sockV;
                 JsonDict sock = stream.TryGetValue("sockopt", out sockV) ? sockV as JsonDict : null;
-                if (sock != null && sock.ContainsKey("dialerProxy") && sock["dialerProxy"] != null)
+                if (sock != null && sock.ContainsKey("dialerProxy") && !String.IsNullOrWhiteSpace(Convert.ToString(sock["dialerProxy"])))
                     sock["dialerProxy"] = prefix + Convert.ToString(sock["dialerProxy"]);
             }
             object proxyV;
