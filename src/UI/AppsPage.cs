@@ -28,10 +28,11 @@ namespace TordaNia.UI
         List<InstalledApp> _apps;
         bool _loading = true;
         /// <summary>
-        /// Filled from a background thread during loading, so every access except Dispose goes
-        /// under lock(_icons).
+        /// Filled from a background thread during loading, so every access, Dispose's too, goes
+        /// under lock(_icons); once Dispose has released them (_iconsReleased) none is added.
         /// </summary>
         readonly Dictionary<string, Image> _icons = new Dictionary<string, Image>(StringComparer.OrdinalIgnoreCase);
+        bool _iconsReleased;
         readonly List<Control> _rows = new List<Control>();
 
         public AppsPage() : base("Приложения")
@@ -145,7 +146,7 @@ namespace TordaNia.UI
                             using (var ico = Icon.ExtractAssociatedIcon(app.ExePath))
                             {
                                 if (ico != null)
-                                    lock (_icons) _icons[app.ProcessName] = ico.ToBitmap();
+                                    lock (_icons) if (!_iconsReleased) _icons[app.ProcessName] = ico.ToBitmap();
                             }
                         }
                         catch { }
@@ -312,8 +313,12 @@ namespace TordaNia.UI
             {
                 _debounce.Dispose();
                 // Icons are owned by the page; rows only borrow them and never dispose them.
-                foreach (var kv in _icons) kv.Value.Dispose();
-                _icons.Clear();
+                lock (_icons)
+                {
+                    foreach (var kv in _icons) kv.Value.Dispose();
+                    _icons.Clear();
+                    _iconsReleased = true;
+                }
             }
             base.Dispose(disposing);
         }

@@ -146,18 +146,22 @@ namespace TordaNia.UI
         /// <summary>Montserrat 500 — body copy and field text.</summary>
         public static Font Regular(float emSize)
         {
+            // Loaded before the family field is read, so a first call doesn't cache the fallback.
+            EnsureLoaded();
             return Make(_famMedium, emSize, false, "m");
         }
 
         /// <summary>Montserrat 600 — labels, nav tabs, chips.</summary>
         public static Font Semi(float emSize)
         {
+            EnsureLoaded();
             return Make(_famSemi, emSize, true, "s");
         }
 
         /// <summary>Montserrat 700 — wordmarks and CTAs.</summary>
         public static Font Bold(float emSize)
         {
+            EnsureLoaded();
             return Make(_famBold, emSize, true, "b");
         }
 

@@ -63,8 +63,9 @@ namespace TordaNia.UI
                     using (Stream s = asm.GetManifestResourceStream("TordaNia.assets.duck.jpg"))
                     {
                         // The stream is disposed on return, yet GDI+ needs the stream of an image
-                        // made by FromStream for as long as the image exists.
-                        if (s != null) return Image.FromStream(s);
+                        // made by FromStream for as long as the image exists, so a Bitmap copy is
+                        // returned.
+                        if (s != null) using (Image img = Image.FromStream(s)) return new Bitmap(img);
                     }
                 }
                 catch { }

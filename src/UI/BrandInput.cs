@@ -90,6 +90,8 @@ namespace TordaNia.UI
             Box.TextChanged += (s, e) => { if (_error != null) Error = null; Invalidate(); };
 
             Controls.Add(Box);
+            // Unfocused and empty, the label is the cue, with or without a Hint.
+            ApplyCue();
 
             Click += (s, e) => Box.Focus();
             Resize += (s, e) => LayoutBox();

@@ -44,7 +44,7 @@ namespace TordaNia.UI
                                 // Copying into a Bitmap frees the image from its source stream,
                                 // which GDI+ otherwise needs to keep open for as long as the image
                                 // lives.
-                                img = new Bitmap(Image.FromStream(ms));
+                                using (var decoded = Image.FromStream(ms)) img = new Bitmap(decoded);
                             }
                         }
                     }

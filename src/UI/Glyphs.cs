@@ -380,6 +380,14 @@ namespace TordaNia.UI
                         g.DrawLine(p, P(0.45f, 0.76f), P(0.55f, 0.76f));
                         break;
 
+                    case Glyph.QrCode:
+                        // Three finder squares in the corners and two modules in the fourth.
+                        foreach (var q in new[] { R(0.14f, 0.14f, 0.28f, 0.28f), R(0.58f, 0.14f, 0.28f, 0.28f), R(0.14f, 0.58f, 0.28f, 0.28f) })
+                            g.DrawRectangle(p, q.X, q.Y, q.Width, q.Height);
+                        g.FillRectangle(fill, R(0.58f, 0.58f, 0.12f, 0.12f));
+                        g.FillRectangle(fill, R(0.74f, 0.74f, 0.12f, 0.12f));
+                        break;
+
                     case Glyph.Block:
                         g.DrawEllipse(p, R(0.14f, 0.14f, 0.72f, 0.72f));
                         g.DrawLine(p, P(0.25f, 0.75f), P(0.75f, 0.25f));

@@ -145,6 +145,7 @@ namespace TordaNia.UI
             if (_tray != null)
             {
                 _tray.Visible = false;
+                _tray.ContextMenuStrip?.Dispose();
                 _tray.Dispose();
                 _tray = null;
             }

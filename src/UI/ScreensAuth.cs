@@ -250,7 +250,8 @@ namespace TordaNia.UI
                 var deadline = DateTime.UtcNow.AddMinutes(4);
                 while (DateTime.UtcNow < deadline && !_tgCts.IsCancellationRequested)
                 {
-                    await Task.Delay(2000, _tgCts.Token);
+                    // A cancel has already reset the form, so the cancelled wait ends quietly.
+                    try { await Task.Delay(2000, _tgCts.Token); } catch (TaskCanceledException) { return; }
                     try
                     {
                         if (await S.Auth.PollTelegramAsync(started.State))
@@ -420,7 +421,8 @@ namespace TordaNia.UI
                 var deadline = DateTime.UtcNow.AddMinutes(3);
                 while (DateTime.UtcNow < deadline && !_cts.IsCancellationRequested)
                 {
-                    await Task.Delay(2000, _cts.Token);
+                    // Cancel and close have already reset or closed the page, so the wait ends quietly.
+                    try { await Task.Delay(2000, _cts.Token); } catch (TaskCanceledException) { return; }
                     try
                     {
                         if (await S.Auth.PollQrAsync(started.State))

@@ -406,11 +406,13 @@ namespace TordaNia.UI
         /// Use this for toasts, inline alerts and other self-sized notices.</summary>
         public T AddCentered<T>(T c, int gapBefore = -1) where T : Control
         {
-            _centered.Add(c);
+            // The natural width is kept: layout narrows the child, and its own resizes set it anew.
+            _centered[c] = c.Width;
+            c.SizeChanged += delegate { if (!_inLayout && _centered.ContainsKey(c)) _centered[c] = c.Width; };
             return Add(c, gapBefore);
         }
 
-        private readonly HashSet<Control> _centered = new HashSet<Control>();
+        private readonly Dictionary<Control, int> _centered = new Dictionary<Control, int>();
 
         public void Remove(Control c)
         {
@@ -453,8 +455,9 @@ namespace TordaNia.UI
                     // at Inner.Top. An explicit gapBefore is kept, unless it happens to equal Gap.
                     if (first && gap == Gap) gap = 0;
                     y += gap;
-                    bool centered = _centered.Contains(c);
-                    int w = centered ? Math.Min(c.Width, width) : width;
+                    int natural;
+                    bool centered = _centered.TryGetValue(c, out natural);
+                    int w = centered ? Math.Min(natural, width) : width;
                     int x = centered ? Inner.Left + (width - w) / 2 : Inner.Left;
                     if (c.Width != w || c.Left != x || c.Top != y)
                         c.SetBounds(x, y, w, c.Height);

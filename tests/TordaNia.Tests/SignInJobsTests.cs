@@ -137,6 +137,25 @@ namespace TordaNia.Tests
                 Assert.True(await s.Auth.PollQrAsync(started.State));
                 Assert.Equal(phone, (await s.Api.FetchMeAsync())["email"]);
             }
+
+            // Closing the page while its code waits ends the wait quietly: no error toast.
+            using (var box = new Sandbox())
+            {
+                var s = box.Services();
+                Ui.Run(async () =>
+                {
+                    using (MainWindow w = Screen.Open(s, () => new LoginView()))
+                    {
+                        Screen.Click(Screen.Button(w, "Войти по QR с другого телефона"));
+                        var page = Assert.IsType<QrWaitView>(Screen.Top(w));
+                        await Wait.Until(() => Screen.Find<TextBlock>(page).Any(t => t.Text.StartsWith("Ждём подтверждение")));
+                        Screen.Click(Screen.Button(page, "Закрыть"));
+                        await Task.Delay(500);
+                        Assert.IsType<LoginView>(Screen.Top(w));
+                        Assert.Null(Screen.Toast(w));
+                    }
+                });
+            }
         }
 
         [Fact]
