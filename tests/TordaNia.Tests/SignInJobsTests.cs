@@ -107,6 +107,11 @@ namespace TordaNia.Tests
                 var started = await s.Auth.StartTelegramAsync();
                 Assert.Contains("start=auth_" + started.State, started.BotUrl);
                 Assert.NotNull(started.Assist);
+                // The assist's Telegram-only rule leaves the user's own apps filter in place.
+                s.Cm.SetExcludedApps(new[] { "bank.exe" });
+                await s.Assist.StartAsync(started.Assist);
+                await s.Assist.StopAsync();
+                Assert.Equal(new[] { "bank.exe" }, s.Engine.Filter.ExcludedProcessNames);
                 Assert.False(await s.Auth.PollTelegramAsync(started.State));
                 Assert.False(s.Auth.HasSession);
 

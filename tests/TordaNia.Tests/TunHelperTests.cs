@@ -100,6 +100,14 @@ namespace TordaNia.Tests
                     int port = int.Parse(Regex.Match(config, "\"type\":\"socks\",\"tag\":\"proxy\",\"server\":\"127.0.0.1\",\"server_port\":(\\d+)").Groups[1].Value);
                     using (var socks = new TcpClient()) socks.Connect("127.0.0.1", port);
 
+                    // A filter saved while the tunnel can't restart (a damaged sing-box.exe) fails
+                    // for the apps page to show, not as a success.
+                    File.Delete(Path.Combine(HelperRun.Bin, "sing-box.exe"));
+                    File.WriteAllText(Path.Combine(HelperRun.Bin, "sing-box.exe"), "damaged");
+                    s.Cm.SetIncludedApps(new[] { "Telegram.exe", "firefox.exe" });
+                    Exception failed = await Assert.ThrowsAnyAsync<Exception>(() => s.Cm.ApplyAppFilterLiveAsync());
+                    Assert.Equal(failed.Message, s.Cm.Message);
+
                     await s.Cm.DisconnectAsync();
                     Assert.Empty(run.Configs());
                 }

@@ -31,6 +31,8 @@ namespace TordaNia.Core.Auth
 
         private readonly WindowsVpnEngine _engine;
         private CancellationTokenSource _cts;
+        // The user's own apps filter, set aside while the Telegram-only rule is on the engine.
+        private AppFilterOptions _userFilter;
         private readonly System.Web.Script.Serialization.JavaScriptSerializer _ser =
             new System.Web.Script.Serialization.JavaScriptSerializer { MaxJsonLength = Int32.MaxValue };
 
@@ -191,6 +193,7 @@ namespace TordaNia.Core.Auth
             await StopAsync().ConfigureAwait(false);
             var cfg = _ser.Serialize(cfgObj);
             // Якорим per-app только на известные процессы Telegram.
+            _userFilter = _engine.Filter;
             _engine.SetAppFilter(new AppFilterOptions
             {
                 IncludedProcessNames = new List<string>(WindowsTelegramProcesses),
@@ -201,9 +204,10 @@ namespace TordaNia.Core.Auth
             }
             catch
             {
-                // The filter is reset so that a later start or a normal system connection does not
-                // inherit the Telegram-only rule.
-                _engine.SetAppFilter(AppFilterOptions.Empty);
+                // The user's filter is put back so that a later start or a normal system connection
+                // does not inherit the Telegram-only rule.
+                _engine.SetAppFilter(_userFilter);
+                _userFilter = null;
                 return false;
             }
             var cts = _cts = new CancellationTokenSource();
@@ -229,9 +233,9 @@ namespace TordaNia.Core.Auth
             try { _cts?.Cancel(); } catch { }
             // _cts is cleared even if Cancel throws, so the next start creates a new source.
             _cts = null;
-            // The filter is reset before the engine stops, so it ends up empty even if StopAsync
-            // throws.
-            _engine.SetAppFilter(AppFilterOptions.Empty);
+            // The user's filter is put back before the engine stops, so it is in place even if
+            // StopAsync throws; with no Telegram-only rule on, the filter is left as it is.
+            if (_userFilter != null) { _engine.SetAppFilter(_userFilter); _userFilter = null; }
             try { await _engine.StopAsync().ConfigureAwait(false); }
             catch { }
         }

@@ -285,7 +285,8 @@ namespace TordaNia.Core.Vpn
                 await _engine.ReapplyTransportAsync().ConfigureAwait(false);
                 Emit("app_filter_reload", detail: _filterMode);
             }
-            catch (Exception ex) { _message = ex.Message; }
+            // AppsPage keeps the page open and says why when applying fails, so the error goes on.
+            catch (Exception ex) { _message = ex.Message; Raise(); throw; }
             Raise();
         }
 
@@ -1013,7 +1014,8 @@ namespace TordaNia.Core.Vpn
             {
                 _memory.MarkFail(_network, node.GroupKey, node.Key, NowMs());
                 Emit("node_fail", node.Key, node, success: false);
-                if (_killSwitch) await EngageGuardAsync().ConfigureAwait(false); // ядро сорвалось — снова закрепляем блок
+                // An aborted attempt (a disconnect or a newer intent) does not re-engage the guard.
+                if (_killSwitch && !Aborted(my)) await EngageGuardAsync().ConfigureAwait(false); // ядро сорвалось — снова закрепляем блок
                 return false;
             }
 
@@ -1042,7 +1044,7 @@ namespace TordaNia.Core.Vpn
                     _memory.MarkFail(_network, node.GroupKey, node.Key, NowMs());
                     Emit("node_fail", node.Key, node, success: false);
                 }
-                if (_killSwitch) await EngageGuardAsync().ConfigureAwait(false);
+                if (_killSwitch && !Aborted(my)) await EngageGuardAsync().ConfigureAwait(false);
                 return false;
             }
 
