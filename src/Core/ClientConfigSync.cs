@@ -72,14 +72,14 @@ namespace TordaNia.Core
                 _store.Set(KPoll, Convert.ToString(pollObj));
 
             var prevYoutubeOn = YoutubeNoAdsEnabled;
-            var hasFeatures = false;
+            var youtubeOn = false;
             if (cfg.TryGetValue("features", out var featObj) && featObj is Dictionary<string, object> features)
             {
-                hasFeatures = FeatureBool(features, "youtube_no_ads");
+                youtubeOn = FeatureBool(features, "youtube_no_ads");
             }
 
-            _store.Set(KYoutube, hasFeatures ? "1" : "0");
-            if (hasFeatures != prevYoutubeOn)
+            _store.Set(KYoutube, youtubeOn ? "1" : "0");
+            if (youtubeOn != prevYoutubeOn)
                 FeaturesChanged?.Invoke();
 
             var epoch = 0;

@@ -330,7 +330,7 @@ namespace TordaNia.UI
             _busy = true;
             try
             {
-                await S.Api.RemoveDeviceAsync(id).ConfigureAwait(true);
+                await S.Api.BlockDeviceAsync(id).ConfigureAwait(true);
                 // The reload happens inside the try while _busy is still set, so rows rebuilt from
                 // the fresh data cannot start a new action until it completes.
                 await ReloadAsync().ConfigureAwait(true);

@@ -90,7 +90,7 @@ namespace TordaNia.Core.Api
         public Task<Dictionary<string, object>> FetchDevicesAsync() { return GetAsync("/devices"); }
 
         /// <summary>Заблокировать устройство (освобождает слот).</summary>
-        public Task<Dictionary<string, object>> RemoveDeviceAsync(int id) { return PostAsync("/devices/" + id + "/block"); }
+        public Task<Dictionary<string, object>> BlockDeviceAsync(int id) { return PostAsync("/devices/" + id + "/block"); }
 
         public Task<Dictionary<string, object>> UnblockDeviceAsync(int id) { return PostAsync("/devices/" + id + "/unblock"); }
 

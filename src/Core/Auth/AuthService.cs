@@ -53,7 +53,7 @@ namespace TordaNia.Core.Auth
         /// <summary>Регистрация; true — указанный ключ подписки привязан к новому аккаунту.</summary>
         public async Task<bool> RegisterAsync(string email, string password, string key, string referral)
         {
-            var answer = await _api.RegisterAsync(email, password, Blank(key), Blank(referral)).ConfigureAwait(false);
+            var answer = await _api.RegisterAsync(email, password, NullIfBlank(key), NullIfBlank(referral)).ConfigureAwait(false);
             Accept(answer, true);
             _store.Set(KPendingReferral, null);
             return Bool(answer, "linked");
@@ -115,7 +115,7 @@ namespace TordaNia.Core.Auth
             return true;
         }
 
-        private static string Blank(string s)
+        private static string NullIfBlank(string s)
         {
             return string.IsNullOrWhiteSpace(s) ? null : s.Trim();
         }

@@ -105,12 +105,12 @@ namespace TordaNia.Core.Auth
                 // to ProbeTimeoutMs past the 12 s budget, and a server start can run past it too.
                 if (DateTime.UtcNow > deadline) break;
                 var batch = candidates.Skip(i).Take(ProbeBatch).ToList();
-                Dictionary<int, int> ok;
+                Dictionary<int, int> probed;
                 try
                 {
                     // The result maps an index within the batch to a probe score. Indices that are
                     // missing, or that have a score of 0 or less, count as failed.
-                    ok = await _engine.ProbeAsync(batch, CheckUrl, ProbeTimeoutMs).ConfigureAwait(false);
+                    probed = await _engine.ProbeAsync(batch, CheckUrl, ProbeTimeoutMs).ConfigureAwait(false);
                 }
                 catch
                 {
@@ -122,7 +122,7 @@ namespace TordaNia.Core.Auth
                 for (var j = 0; j < batch.Count; j++)
                 {
                     int sc;
-                    if (ok != null && ok.TryGetValue(j, out sc) && sc > 0) ordered.Add(new KeyValuePair<ServerNode, int>(batch[j], sc));
+                    if (probed != null && probed.TryGetValue(j, out sc) && sc > 0) ordered.Add(new KeyValuePair<ServerNode, int>(batch[j], sc));
                 }
                 // Lower scores are tried first. Only servers from the current batch are compared,
                 // not all candidates.
@@ -212,12 +212,11 @@ namespace TordaNia.Core.Auth
             }
             var cts = _cts = new CancellationTokenSource();
             var token = cts.Token;
-            var sec = maxSec;
             // This is the auto-off timer. When the token is cancelled, the delay throws and the
             // task returns without stopping the engine.
             _ = Task.Run(async () =>
             {
-                try { await Task.Delay(TimeSpan.FromSeconds(sec), token).ConfigureAwait(false); }
+                try { await Task.Delay(TimeSpan.FromSeconds(maxSec), token).ConfigureAwait(false); }
                 catch { return; } // отмена — штатный выход
                 // Only a timer whose session still owns _cts stops: a newer session has replaced it.
                 if (Interlocked.CompareExchange(ref _cts, null, cts) != cts) return;

@@ -813,12 +813,6 @@ namespace TordaNia.Core.Vpn
 
         private List<ServerGroup> OrderGroupsForAuto(string preferred)
         {
-            Func<ServerGroup, bool> isLte = g =>
-            {
-                string hay = (g.Key + " " + g.Title).ToLowerInvariant();
-                return hay.Contains("lte") || hay.Contains("антиблок") || hay.Contains("antiblock") || hay.Contains("mobile");
-            };
-
             // The remembered group gets its +1000 bonus only when ranking is loaded, it is not a
             // Russia group, and it still has a recommended host whenever recommendations exist.
             bool preferredOk = preferred != null && !ServerNodes.IsRussiaGroup(preferred)
@@ -829,7 +823,7 @@ namespace TordaNia.Core.Vpn
             {
                 int s = 0;
                 if (preferredKey != null && g.Key == preferredKey && !IsAutoYoutube) s += 1000;
-                if (_preferLte && isLte(g)) s += 500;
+                if (_preferLte && IsLteBypass(g)) s += 500;
                 if (IsAutoYoutube && GroupIsYoutubePreferred(g)) s += 800;
                 if (GroupHasRecommendedHost(g)) s += 100;
                 return s;
@@ -852,15 +846,15 @@ namespace TordaNia.Core.Vpn
         private async Task ConnectWithAsync(Func<Plan> plan, string noServersMessage = null)
         {
             // Bumping the epoch before waiting on the gate makes every earlier attempt that is
-            // still queued or running see my != _epoch and abort, so only the newest intent
+            // still queued or running see epoch != _epoch and abort, so only the newest intent
             // proceeds once the lock frees.
-            int my = Interlocked.Increment(ref _epoch);
+            int epoch = Interlocked.Increment(ref _epoch);
             await _gate.WaitAsync().ConfigureAwait(false);
             try
             {
                 // Пока ждали очередь, пользователь мог уже нажать «Отключить» или выбрать другое.
-                if (my != _epoch) return;
-                await ConnectWithLockedAsync(my, plan, noServersMessage).ConfigureAwait(false);
+                if (epoch != _epoch) return;
+                await ConnectWithLockedAsync(epoch, plan, noServersMessage).ConfigureAwait(false);
             }
             finally
             {
@@ -869,9 +863,9 @@ namespace TordaNia.Core.Vpn
         }
 
         // Подавил нас следующий виток (новое намерение / отключение): тихо уходим, без возобновления guard.
-        private bool Aborted(int my) { return my != _epoch || _userStop; }
+        private bool Aborted(int epoch) { return epoch != _epoch || _userStop; }
 
-        private async Task ConnectWithLockedAsync(int my, Func<Plan> plan, string noServersMessage = null)
+        private async Task ConnectWithLockedAsync(int epoch, Func<Plan> plan, string noServersMessage = null)
         {
             // A soft switch keeps the Connected state and current node while a new node is tried,
             // so the UI shows "switching" instead of dropping to Connecting; TryNodeAsync also
@@ -903,11 +897,11 @@ namespace TordaNia.Core.Vpn
                 // wipe good memory.
                 if (p.First != null && IsAuto)
                 {
-                    Dictionary<int, int> pin = await _engine.ProbeAsync(new List<ServerNode> { p.First }, CheckUrls[0], PinProbeTimeoutMs).ConfigureAwait(false);
+                    Dictionary<int, int> probed = await _engine.ProbeAsync(new List<ServerNode> { p.First }, CheckUrls[0], PinProbeTimeoutMs).ConfigureAwait(false);
                     int ms;
-                    if (pin.TryGetValue(0, out ms) && ms > 0)
+                    if (probed.TryGetValue(0, out ms) && ms > 0)
                     {
-                        if (await TryNodeAsync(p.First, softSwitch || _killSwitch, my).ConfigureAwait(false)) return;
+                        if (await TryNodeAsync(p.First, softSwitch || _killSwitch, epoch).ConfigureAwait(false)) return;
                     }
                     else if (await _hasInternet().ConfigureAwait(false))
                     {
@@ -917,10 +911,10 @@ namespace TordaNia.Core.Vpn
                 }
                 else if (p.First != null)
                 {
-                    if (await TryNodeAsync(p.First, softSwitch || _killSwitch, my).ConfigureAwait(false)) return;
+                    if (await TryNodeAsync(p.First, softSwitch || _killSwitch, epoch).ConfigureAwait(false)) return;
                 }
 
-                if (Aborted(my)) return;
+                if (Aborted(epoch)) return;
                 // Без интернета массовая проверка серверов бессмысленна.
                 if (!await _hasInternet().ConfigureAwait(false))
                 {
@@ -934,16 +928,16 @@ namespace TordaNia.Core.Vpn
                 // dropped the engine, which would leave traffic unblocked.
                 if (_killSwitch) await EngageGuardAsync().ConfigureAwait(false); // интернет есть — снова держим блок перед проверкой
 
-                List<ServerNode> rest = await ProbeAllAsync(p.Rest, my).ConfigureAwait(false);
+                List<ServerNode> rest = await ProbeAllAsync(p.Rest, epoch).ConfigureAwait(false);
 
                 bool trySoft = softSwitch || _killSwitch;
                 foreach (ServerNode node in rest)
                 {
-                    if (Aborted(my)) return;
-                    if (await TryNodeAsync(node, trySoft, my).ConfigureAwait(false)) return;
+                    if (Aborted(epoch)) return;
+                    if (await TryNodeAsync(node, trySoft, epoch).ConfigureAwait(false)) return;
                 }
 
-                if (Aborted(my)) return;
+                if (Aborted(epoch)) return;
 
                 // With kill switch on, total failure leaves the blackhole guard up with state
                 // Connected; the watchdog then retries once the internet returns.
@@ -955,7 +949,7 @@ namespace TordaNia.Core.Vpn
             }
             catch (Exception ex)
             {
-                if (!Aborted(my))
+                if (!Aborted(epoch))
                 {
                     // С kill-switch оставляем блокировку, чтобы трафик не ушёл мимо тоннеля.
                     if (_killSwitch) { await EngageGuardAsync().ConfigureAwait(false); _message = ex.Message; }
@@ -968,7 +962,7 @@ namespace TordaNia.Core.Vpn
                 _busy = false;
                 if (!_guard) _progress = null;
                 // Попытку отменили: гасим ядро, чтобы не остались маршруты, и сбрасываем состояние.
-                if (Aborted(my) && (_state == TunnelState.Connecting || (_userStop && my != _epoch)))
+                if (Aborted(epoch) && (_state == TunnelState.Connecting || (_userStop && epoch != _epoch)))
                 {
                     try { await _engine.StopAsync().ConfigureAwait(false); } catch { }
                     if (_state == TunnelState.Connecting || _userStop)
@@ -998,9 +992,9 @@ namespace TordaNia.Core.Vpn
         }
 
         /// <summary>Запустить тоннель на узле и подтвердить трафик.</summary>
-        private async Task<bool> TryNodeAsync(ServerNode node, bool softSwitch, int my)
+        private async Task<bool> TryNodeAsync(ServerNode node, bool softSwitch, int epoch)
         {
-            if (Aborted(my)) return false;
+            if (Aborted(epoch)) return false;
             string name = ServerNodes.FriendlyTitle(node.Title);
             _progress = (softSwitch ? "Переключаем на " : "Подключаем ") + name + "…";
             Raise();
@@ -1015,14 +1009,14 @@ namespace TordaNia.Core.Vpn
                 _memory.MarkFail(_network, node.GroupKey, node.Key, NowMs());
                 Emit("node_fail", node.Key, node, success: false);
                 // An aborted attempt (a disconnect or a newer intent) does not re-engage the guard.
-                if (_killSwitch && !Aborted(my)) await EngageGuardAsync().ConfigureAwait(false); // ядро сорвалось — снова закрепляем блок
+                if (_killSwitch && !Aborted(epoch)) await EngageGuardAsync().ConfigureAwait(false); // ядро сорвалось — снова закрепляем блок
                 return false;
             }
 
             // The start may take a while, so cancellation is checked again; the engine is stopped
             // unless a soft switch was superseded by a newer intent, which keeps the old tunnel
             // for that intent.
-            if (Aborted(my))
+            if (Aborted(epoch))
             {
                 // Пока ждали старт, пользователь мог нажать «Отключить» или выбрать другое:
                 // поднятое ядро гасим, если это не мягкое переключение или это отключение.
@@ -1044,11 +1038,11 @@ namespace TordaNia.Core.Vpn
                     _memory.MarkFail(_network, node.GroupKey, node.Key, NowMs());
                     Emit("node_fail", node.Key, node, success: false);
                 }
-                if (_killSwitch && !Aborted(my)) await EngageGuardAsync().ConfigureAwait(false);
+                if (_killSwitch && !Aborted(epoch)) await EngageGuardAsync().ConfigureAwait(false);
                 return false;
             }
 
-            if (Aborted(my))
+            if (Aborted(epoch))
             {
                 // Тот же случай: проверка трафика идёт несколько секунд — пока идёт, могли отключить.
                 if (!softSwitch || _userStop)
@@ -1097,7 +1091,7 @@ namespace TordaNia.Core.Vpn
         }
 
         /// <summary>Проверить узлы пачками; вернуть живые, быстрые — первыми.</summary>
-        private async Task<List<ServerNode>> ProbeAllAsync(List<ServerNode> nodes, int my)
+        private async Task<List<ServerNode>> ProbeAllAsync(List<ServerNode> nodes, int epoch)
         {
             if (nodes.Count == 0) return new List<ServerNode>();
 
@@ -1106,12 +1100,12 @@ namespace TordaNia.Core.Vpn
 
             var results = new Dictionary<ServerNode, int>(); // только живые узлы → задержка
             var fresh = new Dictionary<string, int>(StringComparer.Ordinal);
-            // Probing stops early once a batch yields a preferred node at or under
-            // GoodEnoughPingMs; for example, if the first batch of 12 finds one at 95 ms, later
+            // Probing stops early once a batch yields a node (in YouTube auto mode, a preferred
+            // one) at or under GoodEnoughPingMs; for example, if the first batch of 12 finds one at 95 ms, later
             // batches are never probed.
             for (int i = 0; i < nodes.Count; i += ProbeBatch)
             {
-                if (Aborted(my)) break;
+                if (Aborted(epoch)) break;
                 var batch = nodes.Skip(i).Take(ProbeBatch).ToList();
                 Dictionary<int, int> probed = await _engine.ProbeAsync(batch, CheckUrls[0], ProbeTimeoutMs).ConfigureAwait(false);
                 for (int k = 0; k < batch.Count; k++)
@@ -1216,8 +1210,7 @@ namespace TordaNia.Core.Vpn
                         GroupMemory gm = _memory.GroupFor(_network, node.GroupKey);
                         // Memory is rewritten only when this node is not already pinned for the
                         // group, which avoids a store write on every 15 s tick.
-                        bool repinned = gm == null || gm.Pinned != node.Key;
-                        if (repinned)
+                        if (gm == null || gm.Pinned != node.Key)
                         {
                             _memory.MarkOk(_network, node.GroupKey, node.Key, delay, NowMs());
                             SaveMemory();

@@ -194,7 +194,7 @@ namespace TordaNia.Core.Vpn
                         {
                             var m = ns.Value as Dictionary<string, object>;
                             if (m != null) group.Nodes[ns.Key] = new NodeStats {
-                                OkAt = L(m, "ok"), FailAt = L(m, "fail"), FailStreak = (int)L(m, "streak"), DelayMs = (int)L(m, "delay") };
+                                OkAt = Long(m, "ok"), FailAt = Long(m, "fail"), FailStreak = (int)Long(m, "streak"), DelayMs = (int)Long(m, "delay") };
                         }
                     mem._groups[kv.Key] = group;
                 }
@@ -215,7 +215,7 @@ namespace TordaNia.Core.Vpn
         /// Reads a numeric field by its text form, so a number stored either as a number or as a
         /// string is accepted.
         /// </summary>
-        static long L(Dictionary<string, object> m, string k)
+        static long Long(Dictionary<string, object> m, string k)
         {
             object v; long n;
             return m.TryGetValue(k, out v) && v != null && long.TryParse(Convert.ToString(v), out n) ? n : 0;
