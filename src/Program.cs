@@ -12,7 +12,7 @@ namespace TordaNia
         private static int Main(string[] args)
         {
             // Повышенный помощник TUN (запускает TunHelperClient): без окна.
-            if (args.Length >= 3 && args[0] == "--tun-helper")
+            if (args.Length >= 3 && args[0] == TunHelperFiles.Arg)
                 return TunHelperHost.Run(args[1], int.Parse(args[2]));
 
             Application.EnableVisualStyles();

@@ -123,7 +123,7 @@ namespace TordaNia.Core.Vpn
             {
                 // The last successfully loaded body, if there is one.
                 string cached = store == null ? null
-                    : store.Get("vpn_subscription_body_v1", null);
+                    : store.Get(ConnectionManager.KSubscriptionBody, null);
                 // When the cache is empty too, the direct failure propagates to the caller.
                 if (!string.IsNullOrEmpty(cached)) return cached;
                 throw;

@@ -15,7 +15,7 @@ namespace TordaNia.Core.Vpn
         private long _seq;
         private bool _declined;
         private readonly System.Web.Script.Serialization.JavaScriptSerializer _ser =
-            new System.Web.Script.Serialization.JavaScriptSerializer { MaxJsonLength = 2147483647 };
+            new System.Web.Script.Serialization.JavaScriptSerializer { MaxJsonLength = int.MaxValue };
 
         public TunHelperClient()
         {
@@ -101,11 +101,10 @@ namespace TordaNia.Core.Vpn
             // Drop any leftover command so a newly started helper does not act on a stale request.
             try { File.Delete(TunHelperFiles.Cmd(_dir)); } catch { }
 
-            string exe = Process.GetCurrentProcess().MainModule.FileName;
             ProcessStartInfo psi = new ProcessStartInfo
             {
-                FileName = exe,
-                Arguments = "--tun-helper \"" + _dir + "\" " + Process.GetCurrentProcess().Id,
+                FileName = Process.GetCurrentProcess().MainModule.FileName,
+                Arguments = TunHelperFiles.Arg + " \"" + _dir + "\" " + Process.GetCurrentProcess().Id,
                 UseShellExecute = true,
                 Verb = "runas",
                 WindowStyle = ProcessWindowStyle.Hidden,

@@ -14,7 +14,7 @@ namespace TordaNia.Core.Vpn
         /// MaxJsonLength is raised to int.MaxValue so large node configs survive the
         /// serialize/deserialize round trip in DeepCopy.
         /// </summary>
-        static readonly System.Web.Script.Serialization.JavaScriptSerializer Ser = new System.Web.Script.Serialization.JavaScriptSerializer { MaxJsonLength = 2147483647 };
+        static readonly System.Web.Script.Serialization.JavaScriptSerializer Ser = new System.Web.Script.Serialization.JavaScriptSerializer { MaxJsonLength = int.MaxValue };
         /// <summary>
         /// Pins each outbound to a named network interface through sockopt.interface. Null or blank
         /// iface, or null outbounds, leaves everything unchanged.
@@ -146,7 +146,7 @@ namespace TordaNia.Core.Vpn
                 proxySettings["tag"] = prefix + Convert.ToString(proxySettings["tag"]);
         }
         /// <summary>
-        /// Returns a copy of the first inbound's sniffing with routeOnly forced on. Sniffed domains
+        /// Copies the first sniffing found among the inbounds, with routeOnly forced on. Sniffed domains
         /// then feed routing without rewriting the destination. destOverride keeps only "http" and
         /// "tls", without duplicates, and falls back to both if none remain.
         /// </summary>
