@@ -209,11 +209,8 @@ namespace TordaNia.UI
             else
             {
                 bool first = true;
-                foreach (var item in filtered)
+                foreach (var app in filtered)
                 {
-                    // Copied into a per-iteration local so each Toggled handler captures its own
-                    // app.
-                    var app = item;
                     Image icon;
                     lock (_icons) _icons.TryGetValue(app.ProcessName, out icon);
 

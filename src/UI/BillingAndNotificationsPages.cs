@@ -403,10 +403,7 @@ namespace TordaNia.UI
                 foreach (Item n in _items)
                 {
                     NotifTile tile = new NotifTile(n);
-                    // Each tile's handler gets its own item reference so that it opens the
-                    // notification it was created for.
-                    Item captured = n;
-                    tile.Click += async (s, a) => await OpenAsync(captured);
+                    tile.Click += async (s, a) => await OpenAsync(n);
                     Body.Add(tile, -1);
                 }
             }
@@ -471,7 +468,7 @@ namespace TordaNia.UI
         {
             private readonly Item _n;
             private bool _hover;
-            private const float X = 66;
+            private const float TextX = 66;
 
             public NotifTile(Item n)
             {
@@ -481,10 +478,10 @@ namespace TordaNia.UI
             }
 
             /// <summary>
-            /// The text column starts at X, leaves a 14 px right margin, and reserves another 16 px
-            /// for the unread dot. For example, a 400 px tile gives 320 px unread and 336 px read.
+            /// The text column starts at TextX, leaves a 14 px right margin, and reserves another 16 px
+            /// for the unread dot. For example, a 400 px tile gives 304 px unread and 320 px read.
             /// </summary>
-            private float TextW { get { return Width - X - 14 - (_n.Read ? 0 : 16); } }
+            private float TextW { get { return Width - TextX - 14 - (_n.Read ? 0 : 16); } }
 
             protected override void OnResize(EventArgs e)
             {
@@ -520,7 +517,7 @@ namespace TordaNia.UI
                         g.DrawPath(p, path);
                 }
                 RectangleF badge = new RectangleF(14, 14, 40, 40);
-                using (SolidBrush b = new SolidBrush(unread ? Color.FromArgb(26, 255, 122, 0) : BrandColors.BlueSoft))
+                using (SolidBrush b = new SolidBrush(unread ? Gfx.Alpha(BrandColors.Orange, 26) : BrandColors.BlueSoft))
                     g.FillEllipse(b, badge);
                 Glyphs.Draw(g, unread ? Glyph.Bell : Glyph.Bell2,
                     new RectangleF(badge.X + 10, badge.Y + 10, 20, 20), unread ? BrandColors.Orange : BrandColors.Blue);
@@ -528,14 +525,14 @@ namespace TordaNia.UI
                 Font tf = unread ? F.B(15) : F.S(15);
                 float y = 14;
                 float th = Gfx.LineHeight(tf, 1.22f);
-                Gfx.Text(g, _n.Title, tf, BrandColors.Text, new RectangleF(X, y, w, th), StringAlignment.Near, StringAlignment.Center);
+                Gfx.Text(g, _n.Title, tf, BrandColors.Text, new RectangleF(TextX, y, w, th), StringAlignment.Near, StringAlignment.Center);
                 y += th + 4;
-                y += Gfx.Paragraph(g, _n.Body, F.M(13), BrandColors.Muted, new RectangleF(X, y, w, 200), StringAlignment.Near, 1.35f, 2);
+                y += Gfx.Paragraph(g, _n.Body, F.M(13), BrandColors.Muted, new RectangleF(TextX, y, w, 200), StringAlignment.Near, 1.35f, 2);
                 if (_n.Created.HasValue)
                 {
                     y += 6;
                     Gfx.Text(g, UiData.When(_n.Created.Value), F.M(11), BrandColors.Muted,
-                        new RectangleF(X, y, w, Gfx.LineHeight(F.M(11), 1.22f)),
+                        new RectangleF(TextX, y, w, Gfx.LineHeight(F.M(11), 1.22f)),
                         StringAlignment.Near, StringAlignment.Center);
                 }
                 if (unread)

@@ -104,7 +104,7 @@ namespace TordaNia.UI
         }
 
         /// <summary>
-        /// File-from-disk lookup next to the exe first (fonts/ subdir, then root),
+        /// File-from-disk lookup next to the exe first (fonts/, then assets/fonts/, then root),
         /// for running without a rebuild of the embedded resources; falls back to
         /// the compiled-in resources.
         /// </summary>
@@ -144,7 +144,7 @@ namespace TordaNia.UI
         }
 
         /// <summary>Montserrat 500 — body copy and field text.</summary>
-        public static Font Regular(float emSize)
+        public static Font Medium(float emSize)
         {
             // Loaded before the family field is read, so a first call doesn't cache the fallback.
             EnsureLoaded();

@@ -14,10 +14,10 @@ namespace TordaNia.UI
     internal sealed class BrandInput : Panel, IPaintsSurface
     {
         /// <summary>
-        /// Top0 leaves room above the border for the floating label; the border box is drawn from y
+        /// FieldTop leaves room above the border for the floating label; the border box is drawn from y
         /// 8.75 with height 54.5, inside FieldH.
         /// </summary>
-        private const int Top0 = 8;
+        private const int FieldTop = 8;
         private const int FieldH = 56;
 
         private readonly bool _password;
@@ -47,7 +47,7 @@ namespace TordaNia.UI
             {
                 _error = string.IsNullOrWhiteSpace(value) ? null : value;
                 // The 22px extra height fits the error line drawn at y 68.
-                Height = Top0 + FieldH + (_error != null ? 22 : 0);
+                Height = FieldTop + FieldH + (_error != null ? 22 : 0);
                 Invalidate();
             }
         }
@@ -71,7 +71,7 @@ namespace TordaNia.UI
             Label = label;
             _prefix = prefix;
             _password = password;
-            Height = Top0 + FieldH;
+            Height = FieldTop + FieldH;
             Cursor = Cursors.IBeam;
 
             Box = new TextBox
@@ -110,7 +110,7 @@ namespace TordaNia.UI
 
         private void LayoutBox()
         {
-            Box.Location = new Point(TextLeft, Top0 + (FieldH - Box.PreferredHeight) / 2);
+            Box.Location = new Point(TextLeft, FieldTop + (FieldH - Box.PreferredHeight) / 2);
             // Kept at least 40px wide so a very narrow control still has a usable box.
             Box.Width = Math.Max(40, Width - TextLeft - TextRight);
             Invalidate();
@@ -131,11 +131,11 @@ namespace TordaNia.UI
                 const int EM_SETCUEBANNER = 0x1501;
                 IntPtr hwnd = Box.Handle;
                 // wParam 1 keeps the cue visible while the box has focus.
-                IntPtr notShowing = new IntPtr(1);
+                IntPtr showWhenFocused = new IntPtr(1);
                 // Focused shows the hint; unfocused shows the label, so the label reads as
                 // placeholder until it floats.
                 string cue = _focused ? (_hint ?? "") : (Label ?? "");
-                SendMessage(hwnd, EM_SETCUEBANNER, notShowing, cue);
+                SendMessage(hwnd, EM_SETCUEBANNER, showWhenFocused, cue);
             }
             catch { }
         }
@@ -240,16 +240,16 @@ namespace TordaNia.UI
                 // shows it inside the box.
                 bool floated = _focused || Box.TextLength > 0;
 
-                Color hintColor = bad ? BrandColors.Red : (_focused ? BrandColors.Blue : BrandColors.Muted);
+                Color labelColor = bad ? BrandColors.Red : (_focused ? BrandColors.Blue : BrandColors.Muted);
                 if (floated)
                 {
-                    Font hintFont = F.M(12);
-                    float tw = Gfx.Measure(Label, hintFont, 10000).Width;
+                    Font labelFont = F.M(12);
+                    float tw = Gfx.Measure(Label, labelFont, 10000).Width;
                     const float nx = 12f;
                     // Cut the border behind the floating label.
                     using (SolidBrush notch = new SolidBrush(Color.White))
                         g.FillRectangle(notch, nx, 6f, tw + 8f, 5f);
-                    Gfx.Text(g, Label, hintFont, hintColor,
+                    Gfx.Text(g, Label, labelFont, labelColor,
                              new RectangleF(nx + 4f, 0f, tw + 4f, 16f),
                              StringAlignment.Near, StringAlignment.Center, false);
                 }

@@ -114,7 +114,7 @@ namespace TordaNia.UI
                 using (var pen = new Pen(BrandColors.Line)) g.DrawPath(pen, outer);
             }
             if (!Dividers) return;
-            bool first = false;
+            bool afterFirst = false;
             using (var pen = new Pen(BrandColors.Line))
             {
                 foreach (Control c in Controls)
@@ -122,8 +122,8 @@ namespace TordaNia.UI
                     if (!c.Visible) continue;
                     // The hairline sits at c.Top - 0.5, inside the 1 px slot Relayout reserved. It
                     // is drawn above every visible child except the first.
-                    if (first) g.DrawLine(pen, DividerIndent, c.Top - 0.5f, Width - DividerEndIndent, c.Top - 0.5f);
-                    first = true;
+                    if (afterFirst) g.DrawLine(pen, DividerIndent, c.Top - 0.5f, Width - DividerEndIndent, c.Top - 0.5f);
+                    afterFirst = true;
                 }
             }
         }

@@ -105,12 +105,12 @@ namespace TordaNia.UI
 
             // The default stroke is 8.5 percent of the square but never thinner than 1.5 pixels.
             // For s = 24 that gives 2.04; for s = 12 it is clamped to 1.5.
-            float pen = weight > 0 ? weight : Math.Max(1.5f, s * 0.085f);
+            float penWidth = weight > 0 ? weight : Math.Max(1.5f, s * 0.085f);
             // SmoothingMode is restored at the end so callers keep their own setting; an exception
             // thrown while drawing skips that restore.
             var old = g.SmoothingMode;
             g.SmoothingMode = SmoothingMode.AntiAlias;
-            using (var p = new Pen(c, pen)
+            using (var p = new Pen(c, penWidth)
             {
                 StartCap = LineCap.Round,
                 EndCap = LineCap.Round,
@@ -163,7 +163,7 @@ namespace TordaNia.UI
                             g.FillPolygon(fill, bolt);
                             // The rim is half the stroke width and only rounds the filled corners,
                             // so the bolt does not swell the way a full-width outline would.
-                            using (var rim = new Pen(c, pen * 0.5f)
+                            using (var rim = new Pen(c, penWidth * 0.5f)
                             { LineJoin = LineJoin.Round })
                                 g.DrawPolygon(rim, bolt);
                         }
@@ -187,7 +187,7 @@ namespace TordaNia.UI
                             g.FillPolygon(fill, tri);
                             // The rim here is 0.6 of the stroke width, so the small inner triangle
                             // keeps its proportion inside the ring.
-                            using (var rim = new Pen(c, pen * 0.6f) { LineJoin = LineJoin.Round })
+                            using (var rim = new Pen(c, penWidth * 0.6f) { LineJoin = LineJoin.Round })
                                 g.DrawPolygon(rim, tri);
                         }
                         break;
@@ -241,7 +241,7 @@ namespace TordaNia.UI
                         g.FillEllipse(fill, R(0.08f, 0.08f, 0.84f, 0.84f));
                         // The tick is always white and drawn over the filled disc, whatever colour
                         // c is.
-                        using (var tick = new Pen(Color.White, pen * 1.05f)
+                        using (var tick = new Pen(Color.White, penWidth * 1.05f)
                         {
                             StartCap = LineCap.Round,
                             EndCap = LineCap.Round,
@@ -463,7 +463,7 @@ namespace TordaNia.UI
                             P(0.12f, 0.84f), P(0.20f, 0.56f),
                             P(0.56f, 0.50f), P(0.20f, 0.44f) };
                             g.FillPolygon(fill, tri);
-                            using (var rim = new Pen(c, pen * 0.5f)
+                            using (var rim = new Pen(c, penWidth * 0.5f)
                             { LineJoin = LineJoin.Round })
                                 g.DrawPolygon(rim, tri);
                         }

@@ -471,7 +471,7 @@ namespace TordaNia.UI
             string title;
             string sub;
             Color titleColor = BrandColors.Text;
-            bool timer = false;
+            bool showsTimer = false;
             if (state == TunnelState.Connected)
             {
                 _power.Visual = cm.IsGuard ? PowerVisual.Guard : PowerVisual.Connected;
@@ -481,7 +481,7 @@ namespace TordaNia.UI
                     TimeSpan uptime = DateTime.UtcNow - cm.ConnectedAt.Value;
                     if (uptime < TimeSpan.Zero) { uptime = TimeSpan.Zero; }
                     sub = string.Format("{0:00}:{1:00}:{2:00}", (int)uptime.TotalHours, uptime.Minutes, uptime.Seconds);
-                    timer = true;
+                    showsTimer = true;
                 }
                 else
                 {
@@ -507,7 +507,7 @@ namespace TordaNia.UI
                 title = "Не подключено";
                 sub = "Нажмите на кнопку, чтобы включить";
             }
-            if (_status.Set(title, titleColor, sub, timer))
+            if (_status.Set(title, titleColor, sub, showsTimer))
             {
                 PerformLayout();
             }
@@ -649,22 +649,22 @@ namespace TordaNia.UI
             private string _title = "";
             private string _sub = "";
             private Color _color = BrandColors.Text;
-            private bool _timer;
+            private bool _showsTimer;
 
-            public bool Set(string title, Color color, string sub, bool timer)
+            public bool Set(string title, Color color, string sub, bool showsTimer)
             {
-                if (_title == title && _sub == sub && _color == color && _timer == timer) { return false; }
+                if (_title == title && _sub == sub && _color == color && _showsTimer == showsTimer) { return false; }
                 int before = MeasureHeight(Width);
                 _title = title ?? "";
                 _sub = sub ?? "";
                 _color = color;
-                _timer = timer;
+                _showsTimer = showsTimer;
                 Invalidate();
                 return MeasureHeight(Width) != before;
             }
 
-            private Font SubFont { get { return _timer ? F.S(16f) : F.M(14f); } }
-            private float SubFactor { get { return _timer ? 1.22f : 1.35f; } }
+            private Font SubFont { get { return _showsTimer ? F.S(16f) : F.M(14f); } }
+            private float SubFactor { get { return _showsTimer ? 1.22f : 1.35f; } }
 
             public int MeasureHeight(int width)
             {
@@ -753,7 +753,7 @@ namespace TordaNia.UI
             protected override void Draw(Graphics g)
             {
                 RectangleF r = CardRect;
-                Gfx.Shadow(g, r, 20f, Color.FromArgb(18, 0, 122, 255), 20f, 4f, false);
+                Gfx.Shadow(g, r, 20f, Gfx.Alpha(BrandColors.Blue, 18), 20f, 4f, false);
                 using (GraphicsPath path = Gfx.Round(r, 20f))
                 {
                     using (SolidBrush fill = new SolidBrush(Color.White)) { g.FillPath(fill, path); }

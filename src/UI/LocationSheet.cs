@@ -57,12 +57,12 @@ namespace TordaNia.UI
             {
                 var t = kv.Value;
                 t.Selected = kv.Key == sel;
-                if (kv.Key == "auto")
+                if (kv.Key == ConnectionManager.AutoGroupKey)
                 {
                     t.Subtitle = "Быстрый рабочий сервер";
                     t.SubColor = null;
                 }
-                else if (kv.Key == "auto_youtube")
+                else if (kv.Key == ConnectionManager.AutoYoutubeGroupKey)
                 {
                     t.Subtitle = _cm.HasYoutubeNoAdsHosts
                         ? "Сначала серверы без рекламы"
@@ -78,16 +78,16 @@ namespace TordaNia.UI
 
         void ApplyPing(Tile t, string key)
         {
-            GroupPingResult g;
-            _pings.TryGetValue(key, out g);
+            GroupPingResult ping;
+            _pings.TryGetValue(key, out ping);
             int? cached = _cm.GetCachedGroupPing(key);
 
             // Precedence: a fresh result from this sheet, then "checking" while a ping runs, then
             // the manager's cached value, then the original subtitle kept in Tag.
-            if (g != null && g.DelayMs != null)
+            if (ping != null && ping.DelayMs != null)
             {
-                t.Subtitle = g.DelayMs.Value + " мс";
-                t.SubColor = Gfx.PingColor(g.DelayMs.Value);
+                t.Subtitle = ping.DelayMs.Value + " мс";
+                t.SubColor = Gfx.PingColor(ping.DelayMs.Value);
                 return;
             }
             if (_pinging)
@@ -114,9 +114,9 @@ namespace TordaNia.UI
             Body.Clear();
             _tiles.Clear();
 
-            AddTile("auto", "Авто", "Быстрый рабочий сервер", null, Glyph.Bolt, true);
+            AddTile(ConnectionManager.AutoGroupKey, "Авто", "Быстрый рабочий сервер", null, Glyph.Bolt, true);
             if (_cm.YoutubeNoAdsEnabled)
-                AddTile("auto_youtube", "YouTube без рекламы",
+                AddTile(ConnectionManager.AutoYoutubeGroupKey, "YouTube без рекламы",
                     _cm.HasYoutubeNoAdsHosts ? "Сначала серверы без рекламы" : "Список ещё обновляется — попробуем сами",
                     null, Glyph.PlayCircle, true);
 

@@ -17,7 +17,7 @@ namespace TordaNia.UI
         private DateTime _last = DateTime.UtcNow;
         private bool _hover;
         private bool _animating;
-        private float _t;
+        private float _phase;
 
         public float Inner { get; set; } = 172;
 
@@ -58,9 +58,9 @@ namespace TordaNia.UI
         private void OnTick()
         {
             var now = DateTime.UtcNow;
-            // _t is a phase in [0, 1) with a 2000 ms period and is driven by elapsed time, not
+            // _phase is in [0, 1) with a 2000 ms period and is driven by elapsed time, not
             // tick count. For example, a 50 ms tick adds 0.025.
-            _t = (_t + (float)(now - _last).TotalMilliseconds / 2000f) % 1f;
+            _phase = (_phase + (float)(now - _last).TotalMilliseconds / 2000f) % 1f;
             _last = now;
             if (!IsDisposed && Visible) Invalidate();
         }
@@ -105,7 +105,7 @@ namespace TordaNia.UI
             {
                 // Two ripples run half a period apart. Each grows up to 78 px in diameter and
                 // fades from alpha 56 at p = 0 to 0 at p = 1.
-                float[] phases = { _t, (_t + 0.5f) % 1f };
+                float[] phases = { _phase, (_phase + 0.5f) % 1f };
                 foreach (float p in phases)
                 {
                     using (var pen = new Pen(Gfx.Alpha(BrandColors.Orange, (int)(56.1f * (1 - p))), 2f))
@@ -114,7 +114,7 @@ namespace TordaNia.UI
             }
 
             // Tonal halo.
-            using (var halo = new SolidBrush(on ? Color.FromArgb(31, 255, 122, 0) : Color.FromArgb(15, 0, 122, 255)))
+            using (var halo = new SolidBrush(on ? Gfx.Alpha(BrandColors.Orange, 31) : Gfx.Alpha(BrandColors.Blue, 15)))
                 g.FillEllipse(halo, Circle(dia + 44, 0));
 
             // Connecting-state comet orbit.
@@ -122,15 +122,15 @@ namespace TordaNia.UI
             {
                 // The track is dia + 26 across, so it sits 13 px outside the face.
                 var track = Circle(dia + 30 - 4, 0);
-                using (var pen = new Pen(Color.FromArgb(26, 0, 122, 255), 4f)) g.DrawEllipse(pen, track);
+                using (var pen = new Pen(Gfx.Alpha(BrandColors.Blue, 26), 4f)) g.DrawEllipse(pen, track);
                 using (var pen = new Pen(BrandColors.Orange, 4f) { StartCap = System.Drawing.Drawing2D.LineCap.Round, EndCap = System.Drawing.Drawing2D.LineCap.Round })
-                    g.DrawArc(pen, track, -90 + _t * 360, 360 * 0.28f);
+                    g.DrawArc(pen, track, -90 + _phase * 360, 360 * 0.28f);
             }
 
             // The shadow is drawn before the face so the face covers its inner part.
             var face = Circle(dia, 0);
             Gfx.Shadow(g, face, dia / 2f,
-                on ? Color.FromArgb(89, 255, 122, 0) : Color.FromArgb(38, 0, 122, 255), 32, 8);
+                on ? Gfx.Alpha(BrandColors.Orange, 89) : Gfx.Alpha(BrandColors.Blue, 38), 32, 8);
 
             if (on)
             {
@@ -150,18 +150,18 @@ namespace TordaNia.UI
                 // The rect is inset by half the 1.5 px pen width so the stroke stays inside the
                 // face.
                 var inset = new RectangleF(face.X + .75f, face.Y + .75f, face.Width - 1.5f, face.Height - 1.5f);
-                using (var pen = new Pen(error ? Color.FromArgb(77, 239, 68, 68) : BrandColors.Line, 1.5f))
+                using (var pen = new Pen(error ? Gfx.Alpha(BrandColors.Red, 77) : BrandColors.Line, 1.5f))
                     g.DrawEllipse(pen, inset);
             }
             if (_hover && !busy)
                 using (var hover = new SolidBrush(Gfx.Alpha(on ? Color.White : BrandColors.Blue, 15)))
                     g.FillEllipse(hover, face);
 
-            Color glyph = on ? Color.White : error ? BrandColors.Red : BrandColors.Blue;
+            Color glyphColor = on ? Color.White : error ? BrandColors.Red : BrandColors.Blue;
             // The glyph is 44% of the face, and its stroke is 9.5% of the glyph. With the default
             // 172 that is about 75.7 px with a 7.2 px stroke.
             float size = dia * 0.44f;
-            Glyphs.Draw(g, Glyph.Power, new RectangleF(cx - size / 2f, cy - size / 2f, size, size), glyph, size * 0.095f);
+            Glyphs.Draw(g, Glyph.Power, new RectangleF(cx - size / 2f, cy - size / 2f, size, size), glyphColor, size * 0.095f);
         }
     }
 }

@@ -53,7 +53,7 @@ namespace TordaNia.UI
         public Color TrailColor { get; set; } = BrandColors.Muted;
         public Glyph TrailGlyph { get; set; } = Glyph.Block;
         public Color TrailGlyphColor { get; set; } = BrandColors.Muted;
-        public Color ChevronColor { get; set; } = Color.FromArgb(128, 92, 107, 130);
+        public Color ChevronColor { get; set; } = Gfx.Alpha(BrandColors.Muted, 128);
 
         private Trail _trail;
         public Trail Trail { get { return _trail; } set
@@ -239,7 +239,7 @@ namespace TordaNia.UI
                 case Trail.Radio:
                     var mark = new RectangleF(right - 24, cy - 12, 24, 24);
                     if (Selected || On) Glyphs.Draw(g, Glyph.CheckCircle, mark, BrandColors.Orange);
-                    else Glyphs.Draw(g, Glyph.Circle, mark, Color.FromArgb(64, 92, 107, 130));
+                    else Glyphs.Draw(g, Glyph.Circle, mark, Gfx.Alpha(BrandColors.Muted, 64));
                     right -= 36; break;
                 case Trail.Switch:
                     Gfx.Switch(g, new RectangleF(right - 52, cy - 16, 52, 32), On, Enabled);

@@ -160,9 +160,9 @@ namespace TordaNia.UI
         /// </summary>
         public static string Plural(long n, string one, string few, string many)
         {
-            long whole = n % 100, last = n % 10;
-            if (last == 1 && whole != 11) return one;
-            if (last >= 2 && last <= 4 && (whole < 12 || whole > 14)) return few;
+            long lastTwo = n % 100, last = n % 10;
+            if (last == 1 && lastTwo != 11) return one;
+            if (last >= 2 && last <= 4 && (lastTwo < 12 || lastTwo > 14)) return few;
             return many;
         }
 

@@ -164,7 +164,7 @@ namespace TordaNia.UI
         protected override void Draw(Graphics g)
         {
             var r = new RectangleF(M + 0.5f, MTop + 0.5f, Width - M * 2 - 1, Height - MTop - MBottom - 1);
-            Gfx.Shadow(g, r, 20f, Color.FromArgb(18, 0, 122, 255), 20f, 4f, false);
+            Gfx.Shadow(g, r, 20f, Gfx.Alpha(BrandColors.Blue, 18), 20f, 4f, false);
             using (var path = Gfx.Round(r, 20f))
             {
                 using (var fill = new SolidBrush(Color.White)) g.FillPath(fill, path);

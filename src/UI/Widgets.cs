@@ -79,10 +79,10 @@ namespace TordaNia.UI
         {
             if (_items.Length == 0) return -1;
             float w = (Width - 8f) / _items.Length;
-            // The float cast truncates toward zero, so a press in the 4 px left inset still maps
+            // The int cast truncates toward zero, so a press in the 4 px left inset still maps
             // to index 0. The right inset maps past the end and gives -1. With width 208 and two
             // items, each segment is 100 px wide.
-            int i = (int)(((float)p.X - 4f) / w);
+            int i = (int)((p.X - 4f) / w);
             return i >= 0 && i < _items.Length ? i : -1;
         }
 
@@ -726,13 +726,13 @@ namespace TordaNia.UI
     internal sealed class DuckAvatar : Surface
     {
         private readonly Image _img;
-        private readonly int _visual;
+        private readonly int _diameter;
         private int _pad;
         public int ShadowPad { get { return _pad; } }
 
         public DuckAvatar(int size = 40)
         {
-            _visual = size;
+            _diameter = size;
             // The padding is room for the shadow around the disc. A size of 40 gives a 60×60
             // control.
             _pad = size > 60 ? 12 : 10;
@@ -743,13 +743,13 @@ namespace TordaNia.UI
 
         protected override void Draw(Graphics g)
         {
-            // Glyph inset.
-            float inset = _visual > 60 ? 4f : 2f;
+            // Image inset.
+            float inset = _diameter > 60 ? 4f : 2f;
             // The half-pixel inset keeps the disc edge inside the control.
-            var r = new RectangleF(_pad + 0.5f, _pad + 0.5f, _visual - 1f, _visual - 1f);
+            var r = new RectangleF(_pad + 0.5f, _pad + 0.5f, _diameter - 1f, _diameter - 1f);
             // Tight, elevated depth: a visible lift right at the rim and nothing
             // spreading sideways.
-            Gfx.Shadow(g, r, _visual / 2f, Color.FromArgb(18, 0, 122, 255), 20f, 4f, centerClear: true);
+            Gfx.Shadow(g, r, _diameter / 2f, Gfx.Alpha(BrandColors.Blue, 18), 20f, 4f, centerClear: true);
             using (SolidBrush fill = new SolidBrush(Color.White))
                 g.FillEllipse(fill, r);
 
