@@ -1,6 +1,6 @@
 #!/bin/bash
-# Starts the local stand-ins for what TordaNia reaches on Windows and on the internet (see
-# shared TESTBED.md): puts the xray.exe and wininet stand-ins beside TordaNia.exe, makes Mono's
+# Starts the local stand-ins for what TordaNia reaches on Windows and on the internet: puts the
+# xray.exe and wininet stand-ins beside TordaNia.exe, makes Mono's
 # registry key for the proxy settings, a test CA (installed into the system store) with a
 # certificate for the check hosts, nginx answering 204 for them, one v2ray "VPN server" per server
 # of the seed (the dead one excepted) and the backend stand-in. Safe to run again: what runs is kept.

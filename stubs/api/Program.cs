@@ -316,7 +316,7 @@ sealed class Backend
                 ["max_seconds"] = a["max_seconds"]?.DeepClone(),
                 ["recommended_hosts"] = a["recommended_hosts"]?.DeepClone() ?? new JsonArray(),
                 ["profiles"] = new JsonArray(Items(a["profiles"]).Select(p => ServerByRemarks(Str(p)))
-                    .Where(s => s != null).Select(s => (JsonNode?)XrayConfig(s!)).ToArray()),
+                    .Where(s => s != null).Select(s => XrayConfig(s!)).ToArray()),
                 ["config"] = ServerByRemarks(Str(a["config"])) is JsonObject c ? XrayConfig(c) : null,
             };
         return Json(o);

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace TordaNia.Tests
 {
-    /// <summary>Jobs 10-12: account devices, billing checkout, notifications.</summary>
+    /// <summary>Account devices, billing checkout, notifications.</summary>
     public class AccountJobsTests
     {
         [Fact]

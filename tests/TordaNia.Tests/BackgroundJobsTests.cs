@@ -18,7 +18,7 @@ using Xunit;
 namespace TordaNia.Tests
 {
     /// <summary>
-    /// Background jobs, the soft update and exit (jobs 13-15) through the services as Program joins
+    /// Background jobs, the soft update and exit through the services as Program joins
     /// them, with the real WindowsVpnEngine, the xray stand-in and the local servers of stubs/start.sh.
     /// </summary>
     public class BackgroundJobsTests

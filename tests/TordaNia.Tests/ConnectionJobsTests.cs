@@ -11,7 +11,7 @@ using Xunit;
 namespace TordaNia.Tests
 {
     /// <summary>
-    /// Connect / disconnect, locations, kill switch and the apps filter (jobs 6-9) through the
+    /// Connect / disconnect, locations, kill switch and the apps filter through the
     /// services as Program joins them: the real WindowsVpnEngine in system proxy mode (no TUN
     /// here), the xray stand-in beside the tests and the local "VPN servers" of stubs/start.sh.
     /// </summary>

@@ -13,7 +13,7 @@ using View = TordaNia.UI.View;
 
 namespace TordaNia.Tests
 {
-    /// <summary>Jobs 1-5: start, email sign-in, registration, Telegram and QR sign-in.</summary>
+    /// <summary>Start, email sign-in, registration, Telegram and QR sign-in.</summary>
     public class SignInJobsTests
     {
         [Fact]

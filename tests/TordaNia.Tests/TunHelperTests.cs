@@ -12,7 +12,7 @@ using Xunit;
 namespace TordaNia.Tests
 {
     /// <summary>
-    /// The TUN helper (TordaNia.exe --tun-helper, GAPS.md section 4) started as Program starts it,
+    /// The TUN helper (TordaNia.exe --tun-helper) started as Program starts it,
     /// with the sing-box stand-in and wintun.dll beside the exe for these tests only.
     /// </summary>
     public class TunHelperTests
@@ -85,7 +85,7 @@ namespace TordaNia.Tests
                     s.Engine.PreferredMode = "tun";
                     s.Cm.SetAppFilterMode("include");
                     s.Cm.SetIncludedApps(new[] { "Telegram.exe" });
-                    // A fresh account: a referral brings an active trial (a new sandbox is a new device).
+                    // A fresh account: a referral brings an active trial.
                     await s.Auth.RegisterAsync(Backend.NewEmail(), "Test-pass-2025", null, "ANNA7");
 
                     await s.Cm.ConnectAsync();
