@@ -1101,8 +1101,8 @@ namespace TordaNia.Core.Vpn
             var results = new Dictionary<ServerNode, int>(); // только живые узлы → задержка
             var fresh = new Dictionary<string, int>(StringComparer.Ordinal);
             // Probing stops early once a batch yields a node (in YouTube auto mode, a preferred
-            // one) at or under GoodEnoughPingMs; for example, if the first batch of 12 finds one at 95 ms, later
-            // batches are never probed.
+            // one) at or under GoodEnoughPingMs; for example, if the first batch of 12 finds one
+            // at 95 ms, later batches are never probed.
             for (int i = 0; i < nodes.Count; i += ProbeBatch)
             {
                 if (Aborted(epoch)) break;
