@@ -43,20 +43,29 @@ fi
 mkdir -p "$HOME/.mono/registry/CurrentUser/software/microsoft/windows/currentversion/internet settings"
 
 # 2. Test CA and the check hosts' certificate, trusted system-wide (update-ca-certificates runs
-#    Mono's cert-sync too).
+#    Mono's cert-sync too). Both are valid from 2000 to 2049, so a clock set to any day of a run
+#    accepts them; certificates of an older start.sh (valid from when they were made) are made anew.
 CA="$RUN/ca"
-if [ ! -f "$CA/site.crt" ]; then
-  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=TordaNia Test CA" \
+if [ "$(openssl x509 -in "$CA/site.crt" -noout -startdate -dateopt iso_8601 2>/dev/null)" != "notBefore=2000-01-01 00:00:00Z" ]; then
+  rm -f "$CA"/*; touch "$CA/index.txt"; echo 01 > "$CA/serial"
+  printf '[ca]\ndefault_ca=test\n[test]\ndatabase=%s\nnew_certs_dir=%s\nserial=%s\ndefault_md=sha256\npolicy=any\ncopy_extensions=copy\n[any]\ncommonName=supplied\n' \
+    "$CA/index.txt" "$CA" "$CA/serial" > "$CA/ca.cnf"
+  sign() { openssl ca -batch -notext -config "$CA/ca.cnf" -startdate 20000101000000Z -enddate 20491231235959Z "$@" 2>/dev/null; }
+  openssl req -new -newkey rsa:2048 -nodes -subj "/CN=TordaNia Test CA" \
     -addext "basicConstraints=critical,CA:TRUE" -addext "keyUsage=critical,keyCertSign,cRLSign" \
-    -keyout "$CA/ca.key" -out "$CA/ca.crt" 2>/dev/null
-  printf 'subjectAltName=DNS:www.gstatic.com,DNS:cp.cloudflare.com\nextendedKeyUsage=serverAuth\nbasicConstraints=CA:FALSE\n' > "$CA/site.ext"
-  openssl req -newkey rsa:2048 -nodes -subj "/CN=www.gstatic.com" -keyout "$CA/site.key" -out "$CA/site.csr" 2>/dev/null
-  openssl x509 -req -in "$CA/site.csr" -CA "$CA/ca.crt" -CAkey "$CA/ca.key" -CAcreateserial -days 825 \
-    -extfile "$CA/site.ext" -out "$CA/site.crt" 2>/dev/null
+    -keyout "$CA/ca.key" -out "$CA/ca.csr" 2>/dev/null
+  sign -selfsign -keyfile "$CA/ca.key" -in "$CA/ca.csr" -out "$CA/ca.crt"
+  openssl req -new -newkey rsa:2048 -nodes -subj "/CN=www.gstatic.com" \
+    -addext "subjectAltName=DNS:www.gstatic.com,DNS:cp.cloudflare.com" -addext "extendedKeyUsage=serverAuth" \
+    -addext "basicConstraints=CA:FALSE" -keyout "$CA/site.key" -out "$CA/site.csr" 2>/dev/null
+  sign -cert "$CA/ca.crt" -keyfile "$CA/ca.key" -in "$CA/site.csr" -out "$CA/site.crt"
+  NEW_CERTS=1
 fi
 TRUSTED=/usr/local/share/ca-certificates/tordania-test-ca.crt
 if ! cmp -s "$CA/ca.crt" "$TRUSTED"; then
-  cp "$CA/ca.crt" "$TRUSTED"; update-ca-certificates >/dev/null 2>&1
+  # Twice: where an earlier test CA was trusted, Mono's cert-sync adds the new one under the same
+  # file name and then removes the old one from there; the second run adds it back.
+  cp "$CA/ca.crt" "$TRUSTED"; update-ca-certificates >/dev/null 2>&1; update-ca-certificates >/dev/null 2>&1
 fi
 
 # 3. nginx on 127.0.0.1:HTTPS_PORT: any path of the check hosts answers 204.
@@ -85,6 +94,8 @@ http {
 EOF
   rm -f "$N/nginx.pid"; nginx -e "$N/error.log" -c "$N/nginx.conf"
   wait_up nginx "$HTTPS_PORT" "$N/nginx.pid" "$N/error.log"
+elif [ -n "${NEW_CERTS:-}" ]; then
+  nginx -e "$N/error.log" -c "$N/nginx.conf" -s reload   # the running nginx takes the new certificate
 fi
 
 # 4. The "VPN servers": v2ray with the seed's socks/vmess inbound. Traffic for loopback addresses
