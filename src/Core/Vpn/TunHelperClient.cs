@@ -159,16 +159,16 @@ namespace TordaNia.Core.Vpn
             throw new Exception("Служба туннеля не ответила");
         }
 
-        private static long Long(Dictionary<string, object> m, string k)
+        internal static long Long(Dictionary<string, object> m, string k)
         {
             object v;
             long x;
-            // Values are parsed from their string form so numbers of any type work; a missing or
-            // non-numeric value gives 0.
-            return m.TryGetValue(k, out v) && v != null && long.TryParse(Convert.ToString(v), out x) ? x : 0;
+            // Values are parsed from their string form so numbers of any type work; a missing map,
+            // key or non-numeric value gives 0.
+            return m != null && m.TryGetValue(k, out v) && v != null && long.TryParse(Convert.ToString(v), out x) ? x : 0;
         }
 
-        private static string Str(Dictionary<string, object> m, string k)
+        internal static string Str(Dictionary<string, object> m, string k)
         {
             object v;
             return m.TryGetValue(k, out v) && v != null ? Convert.ToString(v) : null;

@@ -6,6 +6,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Web.Script.Serialization;
+using static TordaNia.Core.Vpn.TunHelperClient;
 
 namespace TordaNia.Core.Vpn
 {
@@ -106,19 +107,6 @@ namespace TordaNia.Core.Vpn
             return m.TryGetValue(k, out v) && v is IEnumerable e && !(v is string)
                 ? e.Cast<object>().Select(x => Convert.ToString(x)).ToList()
                 : new List<string>();
-        }
-
-        private static long Long(Dictionary<string, object> m, string k)
-        {
-            object v;
-            long x;
-            return m != null && m.TryGetValue(k, out v) && v != null && long.TryParse(Convert.ToString(v), out x) ? x : 0;
-        }
-
-        private static string Str(Dictionary<string, object> m, string k)
-        {
-            object v;
-            return m.TryGetValue(k, out v) && v != null ? Convert.ToString(v) : null;
         }
     }
 }
