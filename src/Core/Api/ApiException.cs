@@ -1,8 +1,5 @@
 using System;
-using System.IO;
 using System.Net;
-using System.Net.Http;
-using System.Net.Sockets;
 using System.Threading.Tasks;
 
 namespace TordaNia.Core.Api
@@ -46,11 +43,9 @@ namespace TordaNia.Core.Api
                     || (cur is WebException && ((WebException)cur).Status == WebExceptionStatus.Timeout))
                     return "Сервер не отвечает. Попробуйте позже.";
             }
-            for (Exception cur = ex; cur != null; cur = cur.InnerException)
-            {
-                if (cur is HttpRequestException || cur is WebException || cur is SocketException || cur is IOException)
-                    return "Нет соединения с сервером. Проверьте интернет.";
-            }
+            // A timeout has answered above, so what the API counts as a transport failure here is a
+            // failed connection.
+            if (MobileApi.IsTransport(ex)) return "Нет соединения с сервером. Проверьте интернет.";
             return ex.Message;
         }
     }

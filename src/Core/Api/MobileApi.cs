@@ -219,7 +219,7 @@ namespace TordaNia.Core.Api
             return null;
         }
 
-        private static bool IsTransport(Exception ex)
+        internal static bool IsTransport(Exception ex)
         {
             for (Exception cur = ex; cur != null; cur = cur.InnerException)
                 if (cur is HttpRequestException || cur is WebException || cur is TaskCanceledException
