@@ -274,14 +274,6 @@ namespace TordaNia.UI
             NotifyToast.ShowBalloon(_tray, "VPN Ducks", "VPN Ducks работает в трее");
         }
 
-        private async void ExitApp()
-        {
-            Host.Exiting = true;
-            try { await S.Cm.DisconnectAsync().ConfigureAwait(true); } catch { }
-            InstallCleanup.OnAppExit();
-            Application.Exit();
-        }
-
         private void RefreshTray()
         {
             if (_tray == null) { return; }

@@ -3,7 +3,6 @@ using System.Drawing;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using TordaNia.Core;
 using TordaNia.Core.Update;
 
 namespace TordaNia.UI
@@ -91,10 +90,7 @@ namespace TordaNia.UI
             _status.Text = UpdateBanner.Status(1);
 
             // Скрипт обновления ждёт выхода этого процесса — выходим так же, как из трея.
-            Host.Exiting = true;
-            try { await S.Cm.DisconnectAsync().ConfigureAwait(true); } catch { }
-            InstallCleanup.OnAppExit();
-            Application.Exit();
+            ExitApp();
         }
     }
 

@@ -4,6 +4,7 @@ using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Threading.Tasks;
 using System.Windows.Forms;
+using TordaNia.Core;
 
 namespace TordaNia.UI
 {
@@ -53,6 +54,15 @@ namespace TordaNia.UI
 
         /// <summary>True when the view dealt with Back itself and must stay.</summary>
         public virtual bool HandleBack() => false;
+
+        /// <summary>Quits the app for good (the tray's Exit, an applied update): the tunnel goes down first.</summary>
+        protected async void ExitApp()
+        {
+            Host.Exiting = true;
+            try { await S.Cm.DisconnectAsync().ConfigureAwait(true); } catch { }
+            InstallCleanup.OnAppExit();
+            Application.Exit();
+        }
 
         /// <summary>Vertical gradient top → middle → bottom.</summary>
         public static void Paint3Stops(Graphics g, Rectangle rect, Color top, Color middle, Color bottom)
