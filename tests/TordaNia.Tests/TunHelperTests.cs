@@ -78,15 +78,13 @@ namespace TordaNia.Tests
             using (var box = new Sandbox())
             using (var run = new HelperRun(Path.Combine(box.WorkDir, "tun"), Process.GetCurrentProcess().Id))
             {
-                AppServices s = box.Services();
+                AppServices s = await box.SignedInAsync();
                 try
                 {
                     await Wait.Until(() => new TunHelperClient().IsAlive, 30000);
                     s.Engine.PreferredMode = "tun";
                     s.Cm.SetAppFilterMode("include");
                     s.Cm.SetIncludedApps(new[] { "Telegram.exe" });
-                    // A fresh account: a referral brings an active trial.
-                    await s.Auth.RegisterAsync(Backend.NewEmail(), "Test-pass-2025", null, "ANNA7");
 
                     await s.Cm.ConnectAsync();
                     await Wait.Until(() => s.Cm.State == TunnelState.Connected || s.Cm.State == TunnelState.Disconnected, 60000);
