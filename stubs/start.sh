@@ -26,7 +26,8 @@ running() { [ -f "$1" ] && grep -qa -- "$2" "/proc/$(cat "$1")/cmdline" 2>/dev/n
 wait_up() { # NAME PORT PIDFILE LOG
   for _ in $(seq 150); do
     up "$2" && return 0
-    if [ -f "$3" ] && ! grep -qa . "/proc/$(cat "$3")/cmdline" 2>/dev/null; then break; fi  # died
+    # died: gone or a zombie (its command line can read empty while it still execs, so not that)
+    if [ -f "$3" ] && ! grep -qs '^State:[^Z]*$' "/proc/$(cat "$3")/status"; then break; fi
     sleep 0.1
   done
   echo "start.sh: $1 did not come up on port $2; log $4:" >&2; tail -n 20 "$4" >&2 || true; exit 1
