@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
+using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -98,23 +99,48 @@ namespace TordaNia.Tests
     internal static class Ui
     {
         private static SynchronizationContext _context;
+        private static IntPtr _display;
+
+        [DllImport("libX11.so.6")]
+        private static extern IntPtr XOpenDisplay(IntPtr name);
+
+        /// <summary>
+        /// An X server resets when its last client leaves and refuses connections meanwhile; a
+        /// short-lived connection made while Windows Forms starts can leave it so, and Windows
+        /// Forms gives up for good on its first refusal. One connection held for the whole run
+        /// keeps the server from resetting.
+        /// </summary>
+        private static void HoldDisplay()
+        {
+            for (int i = 0; _display == IntPtr.Zero && i < 100; i++)
+                if ((_display = XOpenDisplay(IntPtr.Zero)) == IntPtr.Zero) Thread.Sleep(100);
+        }
 
         private static SynchronizationContext Context
         {
             get
             {
                 if (_context != null) return _context;
+                HoldDisplay();
+                // The test host keeps running when a thread of its dies, so a failed start is
+                // handed on here, not left to wait for ever.
+                Exception failed = null;
                 var ready = new ManualResetEventSlim();
                 var thread = new Thread(() =>
                 {
-                    _context = new WindowsFormsSynchronizationContext();
-                    SynchronizationContext.SetSynchronizationContext(_context);
-                    ready.Set();
-                    Application.Run();
+                    try
+                    {
+                        _context = new WindowsFormsSynchronizationContext();
+                        SynchronizationContext.SetSynchronizationContext(_context);
+                    }
+                    catch (Exception ex) { failed = ex; }
+                    finally { ready.Set(); }
+                    if (failed == null) Application.Run();
                 }) { IsBackground = true };
                 thread.SetApartmentState(ApartmentState.STA);
                 thread.Start();
-                ready.Wait();
+                if (!ready.Wait(60000)) throw new TimeoutException("the UI thread did not start in 60 s");
+                if (failed != null) throw new Exception("the UI thread did not start", failed);
                 return _context;
             }
         }
