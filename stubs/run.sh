@@ -7,4 +7,7 @@ if [ -d "${1:-}" ]; then APP="$1"; shift; fi
 "$STUBS/start.sh" "$APP" || exit 1
 trap '"$STUBS/stop.sh"' EXIT
 . "${TORDANIA_RUN_DIR:-/tmp/tordania-stubs}/env"
-if [ -n "${DISPLAY:-}" ]; then mono "$APP/TordaNia.exe" "$@"; else xvfb-run -a mono "$APP/TordaNia.exe" "$@"; fi
+# -noreset: an X server that resets when a client leaves refuses connections meanwhile, and Mono's
+# Windows Forms can meet that on its first connection and give up.
+if [ -n "${DISPLAY:-}" ]; then mono "$APP/TordaNia.exe" "$@"
+else xvfb-run -a -s "-screen 0 1280x1024x24 -noreset" mono "$APP/TordaNia.exe" "$@"; fi
